@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+
+internal class AnalyzerSettings
+{
+    /// <summary>
+    /// The initial values come from AppSettings and bypass the FftSize setter's checks.
+    /// </summary>
+    private int fftSize = AppSettings.HalfRange;
+    private int hopSize = AppSettings.SampleRate;
+    private int displayRate = 26;
+
+    internal QA401H.WindowTypes WindowType = QA401H.WindowTypes.Hann;
+    public int ChannelCount;
+    public int MinDb = -180;
+    public int SampleRate;
+    public double MinFrequency = 20d;
+    public double MaxFrequency = 20000d;
+    public bool EnableFilter = true;
+    public AveragingKind AveragingMode = AveragingKind.Linear;
+    public double TimeoutMs = 1000d;
+    public bool ShowLegend = true;
+    public bool AutoRange;
+    public bool Normalize;
+    public double SweepDuration = 1000d;
+    public double LowerLimitDb = -10d;
+    public double HoldTimeMs = 1000d;
+    public double FloorDb = -10d;
+    public double StartFrequency;
+    public double StopFrequency;
+    public double ReferenceLevel;
+    public double SmoothingFactor = 8d;
+    public bool ShowPhase;
+    public bool AutoScale = true;
+    public double YMin = 20d;
+    public double YMax = 20000d;
+    public double PhaseOffset;
+    public double XMax = 20000d;
+    public bool ShowGrid;
+    public bool ShowMarkers;
+    public bool Smoothing;
+    public SourceKind SignalSource;
+    public double RangeDb = -30d;
+    public int BitDepth = 24;
+    public bool InvertInput = true;
+    public UnitKind UnitMode = UnitKind.Dbv;
+    public TriggerKind TriggerSource;
+    public bool PauseOnOverload;
+    public DisplayKind DisplayMode;
+    public string ExportPath = "";
+    public string ExportFormat = AppSettings.DocumentsPath;
+    public int RetryCount = 20;
+    public FormatKind OutputFormat = FormatKind.Csv;
+    public int BufferLength;
+    public int FftLength = 2048;
+    public int HistoryDepth;
+
+    internal int FftSize
+    {
+        get
+        {
+            return fftSize;
+        }
+        set
+        {
+            // Accepts only powers of two from 2048 to 262144; x & (x-1) is zero only for powers of
+            // two (4096 & 4095 = 0). The error message names only the power-of-two rule, not the
+            // range.
+            if ((value & (value - 1)) != 0 || value < 2048 || value > 262144)
+            {
+                Logger.Log(LogLevel.Error, "Invalid FFT size", ConsoleColor.Red);
+                throw new InvalidDataException("FFT size must be a power of two");
+            }
+            fftSize = value;
+        }
+    }
+
+    internal int HopSize
+    {
+        get
+        {
+            return hopSize;
+        }
+        set
+        {
+            // No check is made here; HopRatio is hopSize/fftSize, so a hop of 1024 with an FFT of
+            // 4096 gives 0.25.
+            hopSize = value;
+        }
+    }
+
+    internal double HopRatio
+    {
+        get
+        {
+            return (double)hopSize / (double)fftSize;
+        }
+    }
+
+    public int DisplayRate
+    {
+        get
+        {
+            return displayRate;
+        }
+        set
+        {
+            displayRate = value;
+            // Signal analysis is enabled only when the display rate is exactly 26; any other value
+            // turns it off.
+            SignalAnalysis.SetEnabled(displayRate == 26);
+        }
+    }
+
+    public AnalyzerSettings Clone()
+    {
+        // This is a shallow copy: value fields are copied, and strings are shared, which is
+        // harmless because they are immutable.
+        return (AnalyzerSettings)MemberwiseClone();
+    }
+}

@@ -68,7 +68,7 @@ internal class AnalyzerSettings
             // range.
             if ((value & (value - 1)) != 0 || value < 2048 || value > 262144)
             {
-                Logger.Log(LogLevel.Error, "Invalid FFT size", ConsoleColor.Red);
+                Logger.WriteLineColored(LogLevel.Error, "Invalid FFT size", ConsoleColor.Red);
                 throw new InvalidDataException("FFT size must be a power of two");
             }
             fftSize = value;
@@ -117,5 +117,44 @@ internal class AnalyzerSettings
         // This is a shallow copy: value fields are copied, and strings are shared, which is
         // harmless because they are immutable.
         return (AnalyzerSettings)MemberwiseClone();
+    }
+}
+
+internal enum AveragingKind
+{
+    Linear
+}
+
+internal enum SourceKind
+{
+}
+
+internal enum UnitKind
+{
+    Dbv
+}
+
+internal enum TriggerKind
+{
+}
+
+internal enum DisplayKind
+{
+}
+
+internal enum FormatKind
+{
+    Csv
+}
+
+namespace QA401H
+{
+    internal enum WindowTypes
+    {
+        Rectangle,
+        Bartlett,
+        Hamming,
+        Hann,
+        FlatTop
     }
 }

@@ -45,7 +45,7 @@ class ApiServer
                 prefix.Add(p);
                 listener.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
 
-                Logger.Log(LogLevel.Info, "Starting Server on port " + port.ToString(), ConsoleColor.White);
+                Logger.WriteLineColored(LogLevel.Info, "Starting Server on port " + port.ToString(), ConsoleColor.White);
 
                 listener.Start();
                 while (true)
@@ -60,14 +60,14 @@ class ApiServer
                             // perhaps identify system performance problems and evaluate things like CPU or 
                             // disk performance.
                             
-                            Logger.Log(LogLevel.Info, "--------------------------------------------", ConsoleColor.White);
-                            Logger.Log(LogLevel.Info, $"Time: {t0.Hour}:{t0.Minute}:{t0.Second}.{t0.Millisecond}", ConsoleColor.White);
+                            Logger.WriteLineColored(LogLevel.Info, "--------------------------------------------", ConsoleColor.White);
+                            Logger.WriteLineColored(LogLevel.Info, $"Time: {t0.Hour}:{t0.Minute}:{t0.Second}.{t0.Millisecond}", ConsoleColor.White);
 
                             var listenerContext = ((HttpListenerContext)context);
                             string HttpVerb = listenerContext.Request.HttpMethod;
 
                             // Just a bit of debug logging the make observing what is going on easier
-                            Logger.Log(LogLevel.Info, $"Received http request (VERB={HttpVerb}; URI={listenerContext.Request.Url.ToString()})", ConsoleColor.White);
+                            Logger.WriteLineColored(LogLevel.Info, $"Received http request (VERB={HttpVerb}; URI={listenerContext.Request.Url.ToString()})", ConsoleColor.White);
 
                             // Answer preflight requests without invoking a method
                             if (listenerContext.Request.HttpMethod == StringResources.GetString(3801))
@@ -176,7 +176,7 @@ class ApiServer
                                     listenerContext.Response.ContentType = "application/json";
 
                                     string s = ValueFormatter.FormatObject(valueResult);
-                                    Logger.Log(LogLevel.Info, $"ReturnValue:  {TrimStringIfTooLong(s)}", ConsoleColor.White);
+                                    Logger.WriteLineColored(LogLevel.Info, $"ReturnValue:  {TrimStringIfTooLong(s)}", ConsoleColor.White);
 
                                     var buffer = Encoding.UTF8.GetBytes(s);
                                     listenerContext.Response.ContentLength64 = buffer.Length;
@@ -194,7 +194,7 @@ class ApiServer
                                 context1.Response.StatusDescription += " - " + (ex.InnerException.Message ?? "") + " - ";
                             }
 
-                            Logger.Log(LogLevel.Info, $"{context1.Response.StatusDescription}", ConsoleColor.Red);
+                            Logger.WriteLineColored(LogLevel.Info, $"{context1.Response.StatusDescription}", ConsoleColor.Red);
                         }
                         finally
                         {
@@ -207,14 +207,14 @@ class ApiServer
                         string logString = string.Format("Response code: {0}, time: {1} ms",
                                     statusCode,
                                     (DateTime.Now.Subtract(t0).TotalMilliseconds));
-                        Logger.Log(LogLevel.Info, logString, (statusCode == 200 || statusCode == 204) ? ConsoleColor.White : ConsoleColor.Red);
+                        Logger.WriteLineColored(LogLevel.Info, logString, (statusCode == 200 || statusCode == 204) ? ConsoleColor.White : ConsoleColor.Red);
 
                     }, listener.GetContext());
                 }
             }
             catch (Exception e)
             {
-                Logger.Log(LogLevel.Error, "Exception in RunServerAsync: " + e.Message + Environment.NewLine + "Application should probably terminate now", ConsoleColor.Red);
+                Logger.WriteLineColored(LogLevel.Error, "Exception in RunServerAsync: " + e.Message + Environment.NewLine + "Application should probably terminate now", ConsoleColor.Red);
             }
         });
         thListener.Start();
@@ -257,7 +257,7 @@ class ApiServer
     // Invalid size
     private void SizeError(string errorString)
     {
-        Logger.Log(LogLevel.Error, errorString, ConsoleColor.Red);
+        Logger.WriteLineColored(LogLevel.Error, errorString, ConsoleColor.Red);
         throw new ArgumentOutOfRangeException(errorString);
     }
 
@@ -301,7 +301,7 @@ class ApiServer
         {
             SignalAnalysis.Parameters = new AnalyzerSettings();
         }
-        Logger.Log(LogLevel.Debug, "Settings->Default", ConsoleColor.Green);
+        Logger.WriteLineColored(LogLevel.Debug, "Settings->Default", ConsoleColor.Green);
         return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
     }
 
@@ -722,7 +722,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         rmsLeft -= SignalAnalysis.LastResult.WindowCorrectionDb;
         rmsRight -= SignalAnalysis.LastResult.WindowCorrectionDb;
 
-        if (SignalAnalysis.LastResult.Settings.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -780,7 +780,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         rmsLeft -= SignalAnalysis.LastResult.WindowCorrectionDb;
         rmsRight -= SignalAnalysis.LastResult.WindowCorrectionDb;
 
-        if (SignalAnalysis.LastResult.Settings.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -829,7 +829,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             StartFreq, EndFreq
         ));
 
-        if (SignalAnalysis.LastResult.Settings.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -859,15 +859,15 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double lRightDeg, lRightDb, lRightSec;
 
         SignalMath.ComputePhaseStatistics(
-            SignalAnalysis.LastResult.LeftOutput,
-            SignalAnalysis.LastResult.LeftInput,
+            SignalAnalysis.LastResult.LeftSamples,
+            SignalAnalysis.LastResult.LeftCoefficients,
             SignalAnalysis.Parameters.SweepDuration,
             SignalAnalysis.Parameters.HopSize,
             out lLeftDeg, out lLeftDb, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
-            SignalAnalysis.LastResult.RightOutput,
-            SignalAnalysis.LastResult.RightInput,
+            SignalAnalysis.LastResult.RightSamples,
+            SignalAnalysis.LastResult.RightCoefficients,
             SignalAnalysis.Parameters.SweepDuration,
             SignalAnalysis.Parameters.HopSize,
             out lRightDeg, out lRightDb, out lRightSec);
@@ -897,15 +897,15 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double lRightDeg, lRightDb, lRightSec;
 
         SignalMath.ComputePhaseStatistics(
-            SignalAnalysis.LastResult.LeftOutput,
-            SignalAnalysis.LastResult.LeftInput,
+            SignalAnalysis.LastResult.LeftSamples,
+            SignalAnalysis.LastResult.LeftCoefficients,
             SignalAnalysis.Parameters.SweepDuration,
             SignalAnalysis.Parameters.HopSize,
             out lLeftDeg, out lLeftDb, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
-            SignalAnalysis.LastResult.RightOutput,
-            SignalAnalysis.LastResult.RightInput,
+            SignalAnalysis.LastResult.RightSamples,
+            SignalAnalysis.LastResult.RightCoefficients,
             SignalAnalysis.Parameters.SweepDuration,
             SignalAnalysis.Parameters.HopSize,
             out lRightDeg, out lRightDb, out lRightSec);
@@ -927,10 +927,10 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var result = new SpectrumData();
 
         result.Id = SignalAnalysis.LastResult.SessionId;
-        result.Gain = SignalAnalysis.LastResult.Settings.HopRatio;
+        result.Gain = SignalAnalysis.LastResult.Format.HopRatio;
         result.LeftSamples = SignalAnalysis.LastResult.LeftSpectrum;
         result.RightSamples = SignalAnalysis.LastResult.RightSpectrum;
-        result.Channel = SignalAnalysis.LastResult.Settings.FftSize;
+        result.Channel = SignalAnalysis.LastResult.Format.FftSize;
 
             return result;
     }
@@ -942,14 +942,14 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         "<H3>Arguments:</H3>" + "None")]
     public SpectrumData GetTimeData()
     {
-        double[] lInput1 = new double[SignalAnalysis.LastResult.Settings.FftSize];
-        double[] lInput2 = new double[SignalAnalysis.LastResult.Settings.FftSize];
+        double[] lInput1 = new double[SignalAnalysis.LastResult.Format.FftSize];
+        double[] lInput2 = new double[SignalAnalysis.LastResult.Format.FftSize];
 
-        Array.Copy(SignalAnalysis.LastResult.LeftInput, SignalAnalysis.LastResult.Settings.FftLength, lInput1, 0, lInput1.Length);
-        Array.Copy(SignalAnalysis.LastResult.RightInput, SignalAnalysis.LastResult.Settings.FftLength, lInput2, 0, lInput2.Length);
+        Array.Copy(SignalAnalysis.LastResult.LeftCoefficients, SignalAnalysis.LastResult.Format.FftLength, lInput1, 0, lInput1.Length);
+        Array.Copy(SignalAnalysis.LastResult.RightCoefficients, SignalAnalysis.LastResult.Format.FftLength, lInput2, 0, lInput2.Length);
 
         double lScale = 3.59469924;
-        if (SignalAnalysis.LastResult.Settings.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
         {
             lScale *= 10; // Convert to 25.2 dBV FS range from 5.2 dBV
         }
@@ -967,10 +967,10 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var retVal = new SpectrumData();
 
         retVal.Id = SignalAnalysis.LastResult.SessionId;
-        retVal.Gain = 1.0 / SignalAnalysis.LastResult.Settings.HopSize;
+        retVal.Gain = 1.0 / SignalAnalysis.LastResult.Format.HopSize;
         retVal.LeftSamples = lInput1;
         retVal.RightSamples = lInput2;
-        retVal.Channel = SignalAnalysis.LastResult.Settings.FftSize;
+        retVal.Channel = SignalAnalysis.LastResult.Format.FftSize;
 
         return retVal;
     }
@@ -997,7 +997,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
         ChartRenderer graph = new ChartRenderer(640, 480,
             Channel == 0 ? SignalAnalysis.LastResult.LeftSpectrum : SignalAnalysis.LastResult.RightSpectrum,
-            SignalAnalysis.LastResult.Settings.DisplayRate == 26 ? 20 : 0);
+            SignalAnalysis.LastResult.Format.DisplayRate == 26 ? 20 : 0);
 
         return graph.GetBitmap();
     }
@@ -1026,7 +1026,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double[] leftFreq, rightFreq;
         PerformAudioWeightings(SignalAnalysis.LastResult.LeftSpectrum, SignalAnalysis.LastResult.RightSpectrum, out leftFreq, out rightFreq);
 
-        ChartRenderer graph = new ChartRenderer(640, 480, Channel == 0 ? leftFreq : rightFreq, SignalAnalysis.LastResult.Settings.DisplayRate == 26 ? 20 : 0);
+        ChartRenderer graph = new ChartRenderer(640, 480, Channel == 0 ? leftFreq : rightFreq, SignalAnalysis.LastResult.Format.DisplayRate == 26 ? 20 : 0);
         return graph.GetBitmap();
     }
 
@@ -1121,7 +1121,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
     // Applies the A weighting curve to both spectra
     private void PerformAudioWeightings(double[] leftAudio, double[] rightAudio, out double[] leftFreqOut, out double[] rightFreqOut)
     {
-        Calibration weighting = SignalMath.BuildWeightingCurve(SignalMath.WeightingType.AWeighting);
+        Calibration weighting = SignalMath.BuildWeightingCurve(SignalMath.WeightingType.One);
 
         if (leftAudio.Length != rightAudio.Length)
             throw new InvalidDataException(StringResources.GetString(3270));
@@ -1132,7 +1132,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
         for (int i = 0; i < size; i++)
         {
-            double gain = weighting.GetGain(i * SignalAnalysis.Parameters.HopRatio);
+            double gain = weighting.InterpolateOutput(i * SignalAnalysis.Parameters.HopRatio);
             leftFreqOut[i] = leftAudio[i] * gain;
             rightFreqOut[i] = rightAudio[i] * gain;
         }

@@ -2,15 +2,15 @@ using System;
 
 internal class DoubleArrayCodec
 {
-    public uint Seed;
+    public uint SessionId;
     public AnalyzerSettings Format;
 
     public double[] LeftSamples;
     public double[] RightSamples;
     public double[] LeftCoefficients;
     public double[] RightCoefficients;
-    public double[] LeftPhases;
-    public double[] RightPhases;
+    public double[] LeftSpectrum;
+    public double[] RightSpectrum;
     public double[] LeftWeights;
     public double[] RightWeights;
 
@@ -18,7 +18,7 @@ internal class DoubleArrayCodec
     public bool FlagTwo;
     public bool FlagThree;
     public bool FlagFour;
-    public double Scale;
+    public double WindowCorrectionDb;
 
     public static byte[] EncodeSamples(double[] d1, double[] d2)
     {

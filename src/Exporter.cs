@@ -7,31 +7,31 @@ internal static class Exporter
   public static void RenderSignal(DoubleArrayCodec signal) {
     double frequency1;
     double frequency2;
-    if (signal.Format.qm) {
-      frequency1 = SignalMath.QuantizeToStep(signal.Format.qs, signal.Format.aai, signal.Format.aah);
-      frequency2 = SignalMath.QuantizeToStep(signal.Format.qu, signal.Format.aai, signal.Format.aah);
+    if (signal.Format.EnableFilter) {
+      frequency1 = SignalMath.QuantizeToStep(signal.Format.SweepDuration, signal.Format.HopSize, signal.Format.FftSize);
+      frequency2 = SignalMath.QuantizeToStep(signal.Format.HoldTimeMs, signal.Format.HopSize, signal.Format.FftSize);
     }
     else {
-      frequency1 = signal.Format.qs;
-      frequency2 = signal.Format.qu;
+      frequency1 = signal.Format.SweepDuration;
+      frequency2 = signal.Format.HoldTimeMs;
     }
     // The level is in dB. A value of 0 gives 0.999/AppSettings.Ratio, and −20 gives a tenth of
     // that.
-    double amplitude1 = 0.999 * System.Math.Pow(10d, signal.Format.qt / 20d) / AppSettings.Ratio;
-    double amplitude2 = 0.999 * System.Math.Pow(10d, signal.Format.qv / 20d) / AppSettings.Ratio;
+    double amplitude1 = 0.999 * System.Math.Pow(10d, signal.Format.LowerLimitDb / 20d) / AppSettings.Ratio;
+    double amplitude2 = 0.999 * System.Math.Pow(10d, signal.Format.FloorDb / 20d) / AppSettings.Ratio;
     int sampleIndex = 0;
     for (int i = 0; i < signal.LeftSamples.Length; i++) {
-      if (signal.Format.qq) {
-        signal.LeftSamples[i] += amplitude1 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.aai * frequency1);
-        signal.RightSamples[i] += amplitude1 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.aai * frequency1);
+      if (signal.Format.AutoRange) {
+        signal.LeftSamples[i] += amplitude1 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.HopSize * frequency1);
+        signal.RightSamples[i] += amplitude1 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.HopSize * frequency1);
       }
-      if (signal.Format.qr) {
-        signal.LeftSamples[i] += amplitude2 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.aai * frequency2);
-        signal.RightSamples[i] += amplitude2 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.aai * frequency2);
+      if (signal.Format.Normalize) {
+        signal.LeftSamples[i] += amplitude2 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.HopSize * frequency2);
+        signal.RightSamples[i] += amplitude2 * System.Math.Sin(2d * System.Math.PI * sampleIndex / signal.Format.HopSize * frequency2);
       }
       sampleIndex++;
     }
-    int rampLength = signal.Format.rx / 4;
+    int rampLength = signal.Format.FftLength / 4;
     for (int i = 0; i < rampLength; i++) {
       signal.LeftSamples[i] = (double)i / (double)rampLength * signal.LeftSamples[i];
       signal.RightSamples[i] = (double)i / (double)rampLength * signal.RightSamples[i];
@@ -50,9 +50,9 @@ internal static class Exporter
   /// </summary>
   public static void CopyChannels(DoubleArrayCodec signal, double[] left, double[] right) {
     double gain = 0.38899745532;
-    for (int i = 0; i < signal.Format.aah; i++) {
-      signal.LeftSamples[i + signal.Format.rx] = gain * left[i];
-      signal.RightSamples[i + signal.Format.rx] = gain * right[i];
+    for (int i = 0; i < signal.Format.FftSize; i++) {
+      signal.LeftSamples[i + signal.Format.FftLength] = gain * left[i];
+      signal.RightSamples[i + signal.Format.FftLength] = gain * right[i];
     }
   }
 }

@@ -69,3 +69,11 @@ internal static class Logger
     return text;
   }
 }
+
+internal enum LogLevel
+{
+  Trace,
+  Debug,
+  Info,
+  Error
+}

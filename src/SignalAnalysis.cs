@@ -82,10 +82,10 @@ internal static class SignalAnalysis
 		try
 		{
 			DateTime now = DateTime.Now;
-			Logger.fc(LogLevel.Info, string.Format(StringResources.GetString(10682), Parameters.HopSize, Parameters.FftSize, Parameters.HopRatio, Parameters.WindowType, Parameters.EnableFilter, Parameters.DisplayRate == 26), ConsoleColor.White);
+			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10682), Parameters.HopSize, Parameters.FftSize, Parameters.HopRatio, Parameters.WindowType, Parameters.EnableFilter, Parameters.DisplayRate == 26), ConsoleColor.White);
 			DoubleArrayCodec bnVar = new DoubleArrayCodec();
 			bnVar.Format = Parameters.Clone();
-			bnVar.Seed = NextRandomSeed();
+			bnVar.SessionId = NextRandomSeed();
 			// Each channel buffer holds the analysed span plus the leading offset plus
 			// AppSettings.FftSize extra samples.
 			int num = bnVar.Format.FftSize + bnVar.Format.FftLength + AppSettings.FftSize;
@@ -95,12 +95,12 @@ internal static class SignalAnalysis
 			// samples; otherwise they are ignored.
 			if (left != null && right != null && left.Length == right.Length && left.Length == bnVar.Format.FftSize)
 			{
-				Logger.fc(LogLevel.Trace, StringResources.GetString(10538), ConsoleColor.Green);
-				Exporter.es(bnVar, left, right);
+				Logger.WriteLineColored(LogLevel.Trace, StringResources.GetString(10538), ConsoleColor.Green);
+				Exporter.CopyChannels(bnVar, left, right);
 			}
 			else if (bnVar.Format.AutoRange || bnVar.Format.Normalize)
 			{
-				Exporter.er(bnVar);
+				Exporter.RenderSignal(bnVar);
 			}
 			byte[] array = DoubleArrayCodec.EncodeSamples(bnVar.LeftSamples, bnVar.RightSamples);
 			byte[] array2 = new byte[array.Length];
@@ -157,7 +157,7 @@ internal static class SignalAnalysis
 			double peak = SpectrumAnalysis.FindPeakMagnitude(bnVar.Format.WindowType, bnVar.Format.HopSize, bnVar.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
 			double[] spectrum = SpectrumAnalysis.ApplyWindowSpectrum(reference, bnVar.Format.WindowType, true, peak);
 			SignalMath.GetPeakInRange(spectrum, bnVar.Format.HopRatio, 100.0, 2000.0);
-			bnVar.Scale = 20.0 * Math.Log10(SignalMath.ComputeRms(spectrum));
+			bnVar.WindowCorrectionDb = 20.0 * Math.Log10(SignalMath.ComputeRms(spectrum));
 			double[] array3 = new double[bnVar.Format.FftSize];
 			double[] array4 = new double[bnVar.Format.FftSize];
 			double[] array5 = new double[bnVar.Format.FftSize];
@@ -167,21 +167,21 @@ internal static class SignalAnalysis
 			Array.Copy(bnVar.RightCoefficients, Parameters.FftLength, array4, 0, bnVar.Format.FftSize);
 			Array.Copy(bnVar.LeftSamples, Parameters.FftLength, array5, 0, bnVar.Format.FftSize);
 			Array.Copy(bnVar.RightSamples, Parameters.FftLength, array6, 0, bnVar.Format.FftSize);
-			bnVar.LeftPhases = SpectrumAnalysis.ApplyWindowSpectrum(array3, bnVar.Format.WindowType, true, peak);
+			bnVar.LeftSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(array3, bnVar.Format.WindowType, true, peak);
 			bnVar.LeftWeights = SpectrumAnalysis.ApplyWindowSpectrum(array5, bnVar.Format.WindowType, true, peak);
-			bnVar.RightPhases = SpectrumAnalysis.ApplyWindowSpectrum(array4, bnVar.Format.WindowType, true, peak);
+			bnVar.RightSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(array4, bnVar.Format.WindowType, true, peak);
 			bnVar.RightWeights = SpectrumAnalysis.ApplyWindowSpectrum(array6, bnVar.Format.WindowType, true, peak);
-			for (int k = 0; k < bnVar.LeftPhases.Length; k++)
+			for (int k = 0; k < bnVar.LeftSpectrum.Length; k++)
 			{
-				bnVar.LeftPhases[k] *= AppSettings.Gain;
-				bnVar.RightPhases[k] *= AppSettings.Gain;
+				bnVar.LeftSpectrum[k] *= AppSettings.Gain;
+				bnVar.RightSpectrum[k] *= AppSettings.Gain;
 			}
-			Logger.fc(LogLevel.Info, string.Format(StringResources.GetString(10559), DateTime.Now.Subtract(now).TotalSeconds), ConsoleColor.White);
+			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10559), DateTime.Now.Subtract(now).TotalSeconds), ConsoleColor.White);
 			LastResult = bnVar;
 		}
 		catch (Exception ex)
 		{
-			Logger.fc(LogLevel.Error, StringResources.GetString(10478) + ex.Message, ConsoleColor.Red);
+			Logger.WriteLineColored(LogLevel.Error, StringResources.GetString(10478) + ex.Message, ConsoleColor.Red);
 		}
 		// Runs whether the analysis succeeded or failed; LastResult is replaced only on success.
 		onComplete?.Invoke();

@@ -178,7 +178,7 @@ class SignalMath
 
     public static double FindDominantPeak(Calibration adc, double startHz, double stopHz, out double freq_S)
     {
-        if (adc == null || adc.aab == 0)
+        if (adc == null || adc.Count == 0)
         {
             freq_S = 0.0;
             return double.NaN;
@@ -186,7 +186,7 @@ class SignalMath
 
         // The bin spacing is taken from the first two points, which assumes uniform frequency
         // steps and at least two points.
-        double num = adc[1].fg - adc[0].fg;
+        double num = adc[1].Key - adc[0].Key;
         int num2 = (int)Math.Round(startHz / num);
         int num3 = (int)Math.Round(stopHz / num);
         int num4;
@@ -200,16 +200,16 @@ class SignalMath
         }
 
         // As in GetMaxInWindow, stopHz acts as a half width around startHz.
-        int num5 = ((num2 + num3 < adc.aab - 1) ? (num2 + num3) : (adc.aab - 1));
+        int num5 = ((num2 + num3 < adc.Count - 1) ? (num2 + num3) : (adc.Count - 1));
         List<SpectrumPoint> list = new List<SpectrumPoint>();
         for (int i = num4; i <= num5; i++)
         {
-            list.Add(new SpectrumPoint(adc[i].fg, adc[i].fh));
+            list.Add(new SpectrumPoint(adc[i].Key, adc[i].Value));
         }
 
-        list = list.OrderByDescending((SpectrumPoint iter) => iter.fh).ToList();
-        freq_S = list[0].fg;
-        return list[0].fh;
+        list = list.OrderByDescending((SpectrumPoint iter) => iter.Value).ToList();
+        freq_S = list[0].Key;
+        return list[0].Value;
     }
 
     public static double CalculateThdPercent(double[] abVals, double fundamentalHz, double stopHz, double rbw_used)
@@ -322,8 +322,8 @@ class SignalMath
         switch (selection)
         {
             case WeightingType.Zero:
-                result.fk(0, 1);
-                result.fk(100000, 1);
+                result.AddPoint(0, 1);
+                result.AddPoint(100000, 1);
                 break;
             case WeightingType.One:
                 for (int f = 1; f < 100000; f += 100)
@@ -332,7 +332,7 @@ class SignalMath
                     // This is the A-weighting pole formula, multiplied by 10^0.1 (+2 dB); points
                     // are placed every 100 Hz starting at 1 Hz.
                     double aWeight = Math.Pow(12200, 2) * Math.Pow(f, 4.0) / ((Math.Pow(f, 2) + Math.Pow(20.6, 2)) * Math.Sqrt((Math.Pow(f, 2) + Math.Pow(107.7, 2)) * (Math.Pow(f, 2) + Math.Pow(737.9, 2))) * (Math.Pow(f, 2) + Math.Pow(12200, 2)));
-                    result.fk(f, aWeight * gain);
+                    result.AddPoint(f, aWeight * gain);
                 }
                 break;
             default:

@@ -232,8 +232,8 @@ internal class SpectrumAnalysis
 
         ComplexFft fft = new ComplexFft();
 
-        // ComplexFft.eh works in place on the interleaved buffer.
-        fft.eh(output, true);
+        // ComplexFft.TransformComplex works in place on the interleaved buffer.
+        fft.TransformComplex(output, true);
         // i steps by 2 through the first half of output, so each step reads one complex bin and
         // amp[i >> 1] gets its magnitude.
         for (var i = 0; i < output.Length / 2; i += 2)
@@ -363,7 +363,7 @@ internal class SpectrumAnalysis
 
         ComplexFft fft = new ComplexFft();
 
-        fft.eh(output, true);
+        fft.TransformComplex(output, true);
         return output;
     }
 

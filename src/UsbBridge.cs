@@ -73,7 +73,7 @@ internal static class UsbBridge
                 WriteRegister(0, (uint)(TestVal));
                 var readval = ReadRegister(0);
                 if (((int)(readval)) == TestVal) {
-                    Logger.Log("Pass...");
+                    Logger.WriteLine2("Pass...");
                     return true;
                 }
             }
@@ -86,7 +86,7 @@ internal static class UsbBridge
             // handle and endpoints are no longer usable.
             if (!LoadHexFile("QA401RevE.hex"))
             {
-                Logger.Log("Firmware update failed. Please reset the device");
+                Logger.WriteLine2("Firmware update failed. Please reset the device");
                 return false;
             }
 
@@ -100,12 +100,12 @@ internal static class UsbBridge
             {
                 throw new Exception("Device Not Found.");
             }
-            Logger.Log("New device open, reloading FPGA");
+            Logger.WriteLine2("New device open, reloading FPGA");
             // The FPGA image can only be sent once the new processor firmware is running, so this
             // must follow the reopen.
             if (!UploadFirmware("QA401FPGA.svd"))
             {
-                Logger.Log("FPGA Load failed.");
+                Logger.WriteLine2("FPGA Load failed.");
                 return false;
             }
 
@@ -120,7 +120,7 @@ internal static class UsbBridge
         }
         catch (Exception ex)
         {
-            Logger.Log("Error: " + ex.Message);
+            Logger.WriteLine2("Error: " + ex.Message);
         }
         return false;
     }
@@ -151,7 +151,7 @@ internal static class UsbBridge
         }
         catch (Exception ex)
         {
-            Logger.Log("Error Closing: " + ex.Message);
+            Logger.WriteLine2("Error Closing: " + ex.Message);
         }
         return false;
     }
@@ -160,18 +160,18 @@ internal static class UsbBridge
     {
         try
         {
-            Logger.Log("Interface Index 0");
+            Logger.WriteLine2("Interface Index 0");
             // Lists only the endpoints of configuration 0, interface 0, which is the interface
             // claimed in Connect.
             for (int j = 0; j < MyUsbDevice.Configs[0].InterfaceInfoList[0].EndpointInfoList.Count; j++)
             {
                 var eptmp = MyUsbDevice.Configs[0].InterfaceInfoList[0].EndpointInfoList[j];
-                Logger.Log(String.Format("\tEP Addr: {0:X}, max pkt: {1}", eptmp.Descriptor.EndpointID, eptmp.Descriptor.MaxPacketSize));
+                Logger.WriteLine2(String.Format("\tEP Addr: {0:X}, max pkt: {1}", eptmp.Descriptor.EndpointID, eptmp.Descriptor.MaxPacketSize));
             }
         }
         catch (Exception ex)
         {
-            Logger.Log(LogLevel.Error, "Ex: " + ex.Message, ConsoleColor.White);
+            Logger.WriteLineColored(LogLevel.Error, "Ex: " + ex.Message, ConsoleColor.White);
         }
 
     }
@@ -321,10 +321,10 @@ internal static class UsbBridge
                 throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.AppName, ext));
             }
 
-            Logger.Log("Firmware update started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppName) ? "(Legacy)" : "" });
+            Logger.WriteLineFormat("Firmware update started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppName) ? "(Legacy)" : "" });
 
             DateTime fileModified = File.GetLastWriteTime(filename);
-            Logger.Log("File date was: " + fileModified.ToShortDateString() + " @ " + fileModified.ToShortTimeString());
+            Logger.WriteLine2("File date was: " + fileModified.ToShortDateString() + " @ " + fileModified.ToShortTimeString());
             var data = File.ReadAllBytes(filename);
             var buffer = new byte[RequestSize];
             // Vendor request 2 with index 0 starts the load, index 1 carries each data block, and
@@ -337,7 +337,7 @@ internal static class UsbBridge
                 // Prints one progress dot per 8 KiB, since i advances in multiples of 64.
                 if (i % (8 * 1024) == 0)
                 {
-                    Logger.Write(LogLevel.Info, ".", ConsoleColor.White);
+                    Logger.WriteColored(LogLevel.Info, ".", ConsoleColor.White);
                 }
                 // Prepare buffer to write.
                 for (int j = 0; j < RequestSize; j++)
@@ -357,13 +357,13 @@ internal static class UsbBridge
             }
             
             writeFirmwareArmCommand(64, 0x2, 0, 0x2);
-            Logger.Log("");
-            Logger.Log("Firmware update completed.");
+            Logger.WriteLine2("");
+            Logger.WriteLine2("Firmware update completed.");
             return true;
         }
         catch(Exception ex)
         {
-            Logger.Log("Firmware Upload Exception: " + ex.ToString());
+            Logger.WriteLine2("Firmware Upload Exception: " + ex.ToString());
         }
         return false;
     }
@@ -389,7 +389,7 @@ internal static class UsbBridge
                 throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.AppTitle, ext));
             }
 
-            Logger.Log("FPGA Load started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppTitle) ? "(Legacy)" : "" });
+            Logger.WriteLineFormat("FPGA Load started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppTitle) ? "(Legacy)" : "" });
             var data = File.ReadAllLines(filename);
 
             foreach (string line in data)
@@ -423,7 +423,7 @@ internal static class UsbBridge
         }
         catch (Exception ex)
         {
-            Logger.Log("LoadFPGA Exception: " + ex.Message);
+            Logger.WriteLine2("LoadFPGA Exception: " + ex.Message);
         }
 
         return false;

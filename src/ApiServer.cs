@@ -300,6 +300,7 @@ class ApiServer
         lock (Lock2)
         {
             SignalAnalysis.Parameters = new AnalyzerSettings();
+            SignalAnalysis.Parameters.DisplayRate = 26;
         }
         Logger.WriteLineColored(LogLevel.Debug, "Settings->Default", ConsoleColor.Green);
         return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };

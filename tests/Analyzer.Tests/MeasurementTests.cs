@@ -85,7 +85,7 @@ public class MeasurementTests : StartedProgram
     }
 
     [Fact]
-    public void AcquisitionRunsInTheBackgroundOrBlocksWhileBusy()
+    public async Task AcquisitionRunsInTheBackgroundOrBlocksWhileBusy()
     {
         uint before = SignalAnalysis.LastResult.SessionId;
         Assert.Equal(HttpStatusCode.OK, Send("POST", "AcquisitionAsync"));
@@ -94,7 +94,7 @@ public class MeasurementTests : StartedProgram
         Assert.False(Server.GetAcquisitionBusy().Enabled);
         Task<HttpStatusCode> blocking = Task.Run(() => Send("POST", "Acquisition"));
         Assert.True(SpinWait.SpinUntil(() => Server.GetAcquisitionBusy().Enabled, 10000));
-        Assert.Equal(HttpStatusCode.OK, blocking.Result);
+        Assert.Equal(HttpStatusCode.OK, await blocking);
         Assert.False(Server.GetAcquisitionBusy().Enabled);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 public class StartTests : StartedProgram
@@ -21,9 +22,9 @@ public class StartTests : StartedProgram
     };
 
     [Fact]
-    public void StartServesTheHelpPageAndConnects()
+    public async Task StartServesTheHelpPageAndConnects()
     {
-        string help = Request("GET", "").Content.ReadAsStringAsync().Result;
+        string help = await Request("GET", "").Content.ReadAsStringAsync();
         foreach (string route in Routes)
         {
             Assert.Contains("<H3>URL " + route, help);

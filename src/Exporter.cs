@@ -2,7 +2,7 @@ internal static class Exporter
 {
   /// <summary>
   /// Adds up to two tones, the same on both channels, on top of the samples already present. It
-  /// then fades in the first rx/4 samples and fades out the last FftSize/2 samples linearly.
+  /// then fades in the first FftLength/4 samples and fades out the last FftSize/2 samples linearly.
   /// </summary>
   public static void RenderSignal(DoubleArrayCodec signal) {
     double frequency1;
@@ -45,8 +45,8 @@ internal static class Exporter
   }
 
   /// <summary>
-  /// Overwrites aah samples starting at offset rx, using a fixed gain. Both inputs need at least
-  /// aah values.
+  /// Overwrites FftSize samples starting at offset FftLength, using a fixed gain. Both inputs need at least
+  /// FftSize values.
   /// </summary>
   public static void CopyChannels(DoubleArrayCodec signal, double[] left, double[] right) {
     double gain = 0.38899745532;

@@ -186,8 +186,8 @@ namespace LibUsbDotNet
                     double gain = (registers[5] & 2u) != 0 ? Gain : Gain * 0.1;
                     for (int i = offset; i + 8 <= offset + length; i += 8)
                     {
-                        WriteInt(-ReadInt(buffer, i + 4) * gain);
-                        WriteInt(ReadInt(buffer, i) * gain);
+                        AddInt(captured, (int)Math.Round(-ReadInt(buffer, i + 4) * gain));
+                        AddInt(captured, (int)Math.Round(ReadInt(buffer, i) * gain));
                     }
                 }
                 return length;
@@ -210,9 +210,8 @@ namespace LibUsbDotNet
         {
             if ((command & 0x80) != 0)
             {
-                uint register = registers[command & 0x7F];
                 reply.Clear();
-                reply.AddRange(new byte[] { (byte)(register >> 24), (byte)(register >> 16), (byte)(register >> 8), (byte)register });
+                AddInt(reply, (int)registers[command & 0x7F]);
                 return;
             }
             registers[command] = value;
@@ -227,10 +226,9 @@ namespace LibUsbDotNet
             return (buffer[index] << 24) | (buffer[index + 1] << 16) | (buffer[index + 2] << 8) | buffer[index + 3];
         }
 
-        private void WriteInt(double value)
+        private static void AddInt(List<byte> target, int value)
         {
-            int sample = (int)Math.Round(value);
-            captured.AddRange(new byte[] { (byte)(sample >> 24), (byte)(sample >> 16), (byte)(sample >> 8), (byte)sample });
+            target.AddRange(new byte[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value });
         }
     }
 }

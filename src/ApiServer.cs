@@ -14,10 +14,10 @@ using System.Drawing.Imaging;
 class ApiServer
 {
     // These are needed to make the server HTTP server code work, and not cause lock conditions
-    private object Lock1 = new object();
+    private SemaphoreSlim Lock1 = new SemaphoreSlim(1, 1);
     private object Lock2 = new object();
 
-    private string HttpRequestBodyString = "";
+    [ThreadStatic] private static string HttpRequestBodyString;
 
     private class RouteAttribute : Attribute
     {
@@ -170,6 +170,7 @@ class ApiServer
                                     listenerContext.Response.ContentType = "image/png";
                                     listenerContext.Response.ContentLength64 = ms.Length;
                                     listenerContext.Response.OutputStream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+                                    (valueResult as Bitmap).Dispose();
                                 }
                                 else
                                 {
@@ -1042,7 +1043,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double[] outputLeft = null;
         double[] outputRight = null;
 
-        Monitor.TryEnter(Lock1, ref gotLock);
+        gotLock = Lock1.Wait(0);
         try
         {
             if (HttpRequestBodyString != "")
@@ -1060,7 +1061,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         finally
         {
             if (gotLock)
-                Monitor.Exit(Lock1);
+                Lock1.Release();
         }
         
         if (!gotLock)
@@ -1076,10 +1077,9 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
     {
         if (Monitor.TryEnter(Lock2))
         {
-            if (Monitor.TryEnter(Lock1))
+            if (Lock1.Wait(0))
             {
                 SignalAnalysis.RunInBackground(ReleaseAcquisitionLock);
-                Monitor.Exit(Lock1);
                 Monitor.Exit(Lock2);
 
                 return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
@@ -1095,9 +1095,9 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
     private bool IsAcquireBusy()
     {
-        if (Monitor.TryEnter(Lock1))
+        if (Lock1.Wait(0))
         {
-            Monitor.Exit(Lock1);
+            Lock1.Release();
             return false;
         }
         return true;
@@ -1116,7 +1116,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
     public void ReleaseAcquisitionLock()
     {
-        Monitor.Exit(Lock1);
+        Lock1.Release();
     }
 
     // Applies the A weighting curve to both spectra

@@ -87,11 +87,13 @@ public class MeasurementTests : StartedProgram
     [Fact]
     public async Task AcquisitionRunsInTheBackgroundOrBlocksWhileBusy()
     {
+        Assert.Equal(HttpStatusCode.OK, Send("PUT", "Settings/BufferSize/262144"));
         uint before = SignalAnalysis.LastResult.SessionId;
         Assert.Equal(HttpStatusCode.OK, Send("POST", "AcquisitionAsync"));
-        Assert.True(SpinWait.SpinUntil(() => SignalAnalysis.LastResult.SessionId != before, 10000));
+        Assert.True(Server.GetAcquisitionBusy().Enabled);
+        Assert.True(SpinWait.SpinUntil(() => !Server.GetAcquisitionBusy().Enabled, 10000));
+        Assert.NotEqual(before, SignalAnalysis.LastResult.SessionId);
 
-        Assert.False(Server.GetAcquisitionBusy().Enabled);
         Task<HttpStatusCode> blocking = Task.Run(() => Send("POST", "Acquisition"));
         Assert.True(SpinWait.SpinUntil(() => Server.GetAcquisitionBusy().Enabled, 10000));
         Assert.Equal(HttpStatusCode.OK, await blocking);

@@ -52,7 +52,7 @@ internal class DoubleArrayCodec
         double[] r = new double[input.Length / 8];
         // Decoding starts at byte 16, so frames 0 and 1 stay 0.0 in both outputs; a trailing
         // partial frame (length not a multiple of 8) is dropped.
-        for (int i = 16; i < input.Length; i += 8)
+        for (int i = 16; i + 8 <= input.Length; i += 8)
         {
             {
                 // The fourth byte of each slot is ignored; the top three bytes form a big-endian

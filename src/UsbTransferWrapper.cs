@@ -18,7 +18,7 @@ class UsbTransferWrapper
     public int GetTransferredLength()
     {
         int n_bytes = 0;
-        transfer.Wait(out n_bytes);
-        return n_bytes;
+        // A transfer that timed out, was cancelled or failed counts as having moved nothing.
+        return transfer.Wait(out n_bytes) == ErrorCode.None ? n_bytes : 0;
     }
 }

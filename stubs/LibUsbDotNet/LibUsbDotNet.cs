@@ -133,7 +133,7 @@ namespace LibUsbDotNet
         public void SubmitAsyncTransfer(byte[] buffer, int offset, int length, int timeout, out UsbTransfer transfer)
         {
             int transferred = UsbDevice.Analyzer.Receive(EndpointID, buffer, offset, length);
-            transfer = new UsbTransfer(() => transferred);
+            transfer = new UsbTransfer(() => transferred, length);
         }
     }
 
@@ -148,10 +148,11 @@ namespace LibUsbDotNet
             transferLength = UsbDevice.Analyzer.Send(EndpointID, buffer, 0, buffer.Length);
         }
 
-        // A read completes on Wait, with what the analyzer has captured by then.
+        // A read completes on Wait, with what the analyzer has captured by then; a read it cannot
+        // fill times out.
         public void SubmitAsyncTransfer(byte[] buffer, int offset, int length, int timeout, out UsbTransfer transfer)
         {
-            transfer = new UsbTransfer(() => UsbDevice.Analyzer.Send(EndpointID, buffer, offset, length));
+            transfer = new UsbTransfer(() => UsbDevice.Analyzer.Send(EndpointID, buffer, offset, length), length);
         }
     }
 
@@ -267,15 +268,24 @@ namespace LibUsbDotNet.Main
     public class UsbTransfer
     {
         private readonly Func<int> complete;
+        private readonly int length;
 
-        internal UsbTransfer(Func<int> complete)
+        internal UsbTransfer(Func<int> complete, int length)
         {
             this.complete = complete;
+            this.length = length;
         }
 
-        public void Wait(out int transferredCount)
+        public ErrorCode Wait(out int transferredCount)
         {
             transferredCount = complete();
+            return transferredCount < length ? ErrorCode.IoTimedOut : ErrorCode.None;
         }
+    }
+
+    public enum ErrorCode
+    {
+        None,
+        IoTimedOut
     }
 }

@@ -101,6 +101,20 @@ public class MeasurementTests : StartedProgram
     }
 
     [Fact]
+    public void CapturesCutShortGiveOnlyWholeFrames()
+    {
+        DoubleArrayCodec.DecodeSamples(new byte[28], out double[] left, out double[] right);
+        Assert.Equal(3, right.Length);
+
+        // The loopback captures one frame, so a read of two times out with half its buffer.
+        SignalAnalysis.InitializeDevice();
+        UsbBridge.SetBits(4, 4u);
+        UsbBridge.Write(new byte[8]);
+        UsbBridge.SubmitRead(16);
+        Assert.Null(UsbBridge.DequeueReadResult());
+    }
+
+    [Fact]
     public void MeasurementBandsAreChecked()
     {
         Acquire("Gen1/On/1000/-10");

@@ -166,9 +166,9 @@ internal class SpectrumAnalysis
 
         var maxPeak = float.MinValue;
         var maxPeakIndex = -1;
-        // Bins 0-1 and the top bins are skipped, so DC and edge leakage cannot win. The loop
-        // reaches only data.Length / 2 - 2, which is about the first half of the magnitude array.
-        for (int i = 2; i < data.Length / 2 - 2; i++)
+        // Bins 0-1 and the top bins are skipped, so DC and edge leakage cannot win. The magnitude
+        // array already holds only the first half of the bins.
+        for (int i = 2; i < data.Length - 2; i++)
         {
             if (data[i] > maxPeak)
             {
@@ -177,7 +177,7 @@ internal class SpectrumAnalysis
             }
         }
         if (maxPeakIndex > 0)
-            return fs / 2 / buffer.Length * maxPeakIndex;
+            return fs / buffer.Length * maxPeakIndex;
         return 0;
     }
 

@@ -115,6 +115,12 @@ public class MeasurementTests : StartedProgram
     }
 
     [Fact]
+    public void PeakFrequencyIsFoundUpToTheTopOfTheBand()
+    {
+        Assert.Equal(15000, SpectrumAnalysis.FindPeakFrequency(SpectrumAnalysis.GenerateSine(48000f, 15000f, 1f, 8192), 48000), 48000.0 / 8192);
+    }
+
+    [Fact]
     public void MeasurementBandsAreChecked()
     {
         Acquire("Gen1/On/1000/-10");

@@ -90,6 +90,12 @@ internal static class UsbBridge
                 return false;
             }
 
+            usbWr.Dispose();
+            usbRd.Dispose();
+            usbFastWr.Dispose();
+            usbFastRd.Dispose();
+            MyUsbDevice.Close();
+
             // Waits for the device to reboot and enumerate again before reopening it; too short a
             // delay makes the reopen below find nothing.
             Thread.Sleep(4000);
@@ -99,6 +105,12 @@ internal static class UsbBridge
             if (MyUsbDevice == null)
             {
                 throw new Exception("Device Not Found.");
+            }
+            wholeUsbDevice = MyUsbDevice as IUsbDevice;
+            if (wholeUsbDevice != null)
+            {
+                wholeUsbDevice.SetConfiguration(1);
+                wholeUsbDevice.ClaimInterface(0);
             }
             Logger.WriteLine2("New device open, reloading FPGA");
             // The FPGA image can only be sent once the new processor firmware is running, so this
@@ -462,9 +474,12 @@ internal static class UsbBridge
         // reads from its address. If ControlTransfer throws, the handle is never freed.
         GCHandle pinnedPacket = GCHandle.Alloc(buffer, GCHandleType.Pinned);
         int lengthTransfered;
-        MyUsbDevice.ControlTransfer(ref UsbPacket, pinnedPacket.AddrOfPinnedObject(), buffer.Length, out lengthTransfered);
+        bool sent = MyUsbDevice.ControlTransfer(ref UsbPacket, pinnedPacket.AddrOfPinnedObject(), buffer.Length, out lengthTransfered);
 
         pinnedPacket.Free();
+        // A failed or short transfer aborts the load, so its routine reports the failure.
+        if (!sent || lengthTransfered != buffer.Length)
+            throw new Exception("Control transfer failed");
     }
 
     /// <summary>

@@ -98,8 +98,8 @@ internal class ChartRenderer
             var pixelMax = 0;
 
             var dataPerPixel = data.Length / (double)this.mPlotWidth;
-            // Starting at -2 makes the first sample count as a new pixel. That first DrawLine uses
-            // the initial min and max of 0.
+            // Starting at -2 makes the first sample count as a new pixel; there is no column before
+            // it to draw.
             var lastPlotPixel = -2;
             int currentPlotPixel = -1;
 
@@ -114,12 +114,14 @@ internal class ChartRenderer
                 {
                     // Each column is drawn as one vertical line from the lowest to the highest
                     // sample it received. The last column is never drawn.
-                    graphics.DrawLine(Pens.Green, currentPlotPixel + mBitmapLeftMargin, (mPlotHeight - pixelMin) + mBitmapTopMargin, currentPlotPixel + mBitmapLeftMargin, (mPlotHeight - pixelMax) + mBitmapTopMargin);
+                    if (lastPlotPixel >= 0)
+                        graphics.DrawLine(Pens.Green, lastPlotPixel + mBitmapLeftMargin, (mPlotHeight - pixelMin) + mBitmapTopMargin, lastPlotPixel + mBitmapLeftMargin, (mPlotHeight - pixelMax) + mBitmapTopMargin);
                     lastPlotPixel = currentPlotPixel;
                     pixelMin = int.MaxValue;
                     pixelMax = int.MinValue;
                 }
-                var current = (int)Math.Round((data[i] - mVerticalLowLimit) / adjVal);
+                // Values below the plot, down to the negative infinity of a zero, lie on its floor.
+                var current = (int)Math.Round((Math.Max(data[i], mVerticalLowLimit) - mVerticalLowLimit) / adjVal);
                 if (current > pixelMax)
                     pixelMax = current;
                 if (current < pixelMin)

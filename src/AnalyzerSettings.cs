@@ -47,8 +47,8 @@ internal class AnalyzerSettings
     public TriggerKind TriggerSource;
     public bool PauseOnOverload;
     public DisplayKind DisplayMode;
-    public string ExportPath = "";
-    public string ExportFormat = AppSettings.DocumentsPath;
+    public string ExportPath = AppSettings.DocumentsPath;
+    public string ExportFormat = "";
     public int RetryCount = 20;
     public FormatKind OutputFormat = FormatKind.Csv;
     public int BufferLength;

@@ -34,6 +34,7 @@ internal static class Logger
     catch (System.Exception ex) {
       System.Console.WriteLine(StringResources.GetString(11202) + ex.Message);
       System.Console.WriteLine(StringResources.GetString(11222));
+      try { logWriter.Dispose(); } catch (System.Exception) { }
       logWriter = null;
     }
   }
@@ -55,6 +56,7 @@ internal static class Logger
     catch (System.Exception ex) {
       System.Console.WriteLine(StringResources.GetString(11202) + ex.Message);
       System.Console.WriteLine(StringResources.GetString(11222));
+      try { logWriter.Dispose(); } catch (System.Exception) { }
       logWriter = null;
     }
   }

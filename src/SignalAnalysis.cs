@@ -62,7 +62,7 @@ internal static class SignalAnalysis
 		}
 	}
 
-	private static uint NextRandomSeed()
+	private static uint NextSessionId()
 	{
 		byte[] array = new byte[4];
 		random.NextBytes(array);
@@ -83,101 +83,101 @@ internal static class SignalAnalysis
 		{
 			DateTime now = DateTime.Now;
 			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10682), Parameters.HopSize, Parameters.FftSize, Parameters.HopRatio, Parameters.WindowType, Parameters.EnableFilter, Parameters.DisplayRate == 26), ConsoleColor.White);
-			DoubleArrayCodec bnVar = new DoubleArrayCodec();
-			bnVar.Format = Parameters.Clone();
-			bnVar.SessionId = NextRandomSeed();
+			DoubleArrayCodec result = new DoubleArrayCodec();
+			result.Format = Parameters.Clone();
+			result.SessionId = NextSessionId();
 			// Each channel buffer holds the analysed span plus the leading offset plus
 			// AppSettings.FftSize extra samples.
-			int num = bnVar.Format.FftSize + bnVar.Format.FftLength + AppSettings.FftSize;
-			bnVar.LeftSamples = new double[num];
-			bnVar.RightSamples = new double[num];
+			int sampleCount = result.Format.FftSize + result.Format.FftLength + AppSettings.FftSize;
+			result.LeftSamples = new double[sampleCount];
+			result.RightSamples = new double[sampleCount];
 			// Caller samples are used only if both channels are given and each has exactly FftSize
 			// samples; otherwise they are ignored.
-			if (left != null && right != null && left.Length == right.Length && left.Length == bnVar.Format.FftSize)
+			if (left != null && right != null && left.Length == right.Length && left.Length == result.Format.FftSize)
 			{
 				Logger.WriteLineColored(LogLevel.Trace, StringResources.GetString(10538), ConsoleColor.Green);
-				Exporter.CopyChannels(bnVar, left, right);
+				Exporter.CopyChannels(result, left, right);
 			}
-			else if (bnVar.Format.AutoRange || bnVar.Format.Normalize)
+			else if (result.Format.AutoRange || result.Format.Normalize)
 			{
-				Exporter.RenderSignal(bnVar);
+				Exporter.RenderSignal(result);
 			}
-			byte[] array = DoubleArrayCodec.EncodeSamples(bnVar.LeftSamples, bnVar.RightSamples);
-			byte[] array2 = new byte[array.Length];
-			int num2 = array.Length / 65536;
-			int num3 = array.Length - num2 * 65536;
+			byte[] outputBytes = DoubleArrayCodec.EncodeSamples(result.LeftSamples, result.RightSamples);
+			byte[] inputBytes = new byte[outputBytes.Length];
+			int fullBlocks = outputBytes.Length / 65536;
+			int tailLength = outputBytes.Length - fullBlocks * 65536;
 			InitializeDevice();
 			UsbBridge.ClearTransfers();
 			// Two reads are queued before streaming starts so the device always has a pending read
 			// while writes run; each dequeue then fills the block two places behind the current
 			// write.
-			if (num2 > 1)
+			if (fullBlocks > 1)
 			{
 				UsbBridge.SubmitRead(65536);
 				UsbBridge.SubmitRead(65536);
 				BeginStreaming();
-				UsbBridge.SubmitWrite(array, 0, 65536);
-				UsbBridge.SubmitWrite(array, 65536, 65536);
-				for (int i = 2; i < num2; i++)
+				UsbBridge.SubmitWrite(outputBytes, 0, 65536);
+				UsbBridge.SubmitWrite(outputBytes, 65536, 65536);
+				for (int i = 2; i < fullBlocks; i++)
 				{
-					Array.Copy(UsbBridge.DequeueReadResult(), 0, array2, (i - 2) * 65536, 65536);
+					Array.Copy(UsbBridge.DequeueReadResult(), 0, inputBytes, (i - 2) * 65536, 65536);
 					UsbBridge.SubmitRead(65536);
-					UsbBridge.SubmitWrite(array, i * 65536, 65536);
+					UsbBridge.SubmitWrite(outputBytes, i * 65536, 65536);
 				}
-				Array.Copy(UsbBridge.DequeueReadResult(), 0, array2, (num2 - 2) * 65536, 65536);
+				Array.Copy(UsbBridge.DequeueReadResult(), 0, inputBytes, (fullBlocks - 2) * 65536, 65536);
 				// A tail shorter than 64 KiB is written and read after the full blocks, so it must
 				// be dequeued after the last full block.
-				if (num3 > 0)
+				if (tailLength > 0)
 				{
-					UsbBridge.SubmitWrite(array, array.Length - num3, num3);
-					UsbBridge.SubmitRead(num3);
+					UsbBridge.SubmitWrite(outputBytes, outputBytes.Length - tailLength, tailLength);
+					UsbBridge.SubmitRead(tailLength);
 				}
-				Array.Copy(UsbBridge.DequeueReadResult(), 0, array2, (num2 - 1) * 65536, 65536);
-				if (num3 > 0)
+				Array.Copy(UsbBridge.DequeueReadResult(), 0, inputBytes, (fullBlocks - 1) * 65536, 65536);
+				if (tailLength > 0)
 				{
-					Array.Copy(UsbBridge.DequeueReadResult(), 0, array2, array2.Length - num3, num3);
+					Array.Copy(UsbBridge.DequeueReadResult(), 0, inputBytes, inputBytes.Length - tailLength, tailLength);
 				}
 			}
 			else
 			{
 				// Up to two full blocks go as one transfer; the read is queued before streaming
 				// starts so no input is lost.
-				UsbBridge.SubmitRead(array2.Length);
+				UsbBridge.SubmitRead(inputBytes.Length);
 				BeginStreaming();
-				UsbBridge.Write(array);
-				array2 = UsbBridge.DequeueReadResult();
+				UsbBridge.Write(outputBytes);
+				inputBytes = UsbBridge.DequeueReadResult();
 			}
-			DoubleArrayCodec.DecodeSamples(array2, out bnVar.LeftCoefficients, out bnVar.RightCoefficients);
-			for (int j = 0; j < bnVar.LeftCoefficients.Length; j++)
+			DoubleArrayCodec.DecodeSamples(inputBytes, out result.LeftCoefficients, out result.RightCoefficients);
+			for (int j = 0; j < result.LeftCoefficients.Length; j++)
 			{
 				// Both captured channels are sign-inverted before analysis.
-				bnVar.LeftCoefficients[j] = 0.0 - bnVar.LeftCoefficients[j];
-				bnVar.RightCoefficients[j] = 0.0 - bnVar.RightCoefficients[j];
+				result.LeftCoefficients[j] = 0.0 - result.LeftCoefficients[j];
+				result.RightCoefficients[j] = 0.0 - result.RightCoefficients[j];
 			}
-			double peak = SpectrumAnalysis.FindPeakMagnitude(bnVar.Format.WindowType, bnVar.Format.HopSize, bnVar.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
-			double[] spectrum = SpectrumAnalysis.ApplyWindowSpectrum(reference, bnVar.Format.WindowType, true, peak);
-			SignalMath.GetPeakInRange(spectrum, bnVar.Format.HopRatio, 100.0, 2000.0);
-			bnVar.WindowCorrectionDb = 20.0 * Math.Log10(SignalMath.ComputeRms(spectrum));
-			double[] array3 = new double[bnVar.Format.FftSize];
-			double[] array4 = new double[bnVar.Format.FftSize];
-			double[] array5 = new double[bnVar.Format.FftSize];
-			double[] array6 = new double[bnVar.Format.FftSize];
+			double peak = SpectrumAnalysis.FindPeakMagnitude(result.Format.WindowType, result.Format.HopSize, result.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
+			double[] spectrum = SpectrumAnalysis.ApplyWindowSpectrum(reference, result.Format.WindowType, true, peak);
+			SignalMath.GetPeakInRange(spectrum, result.Format.HopRatio, 100.0, 2000.0);
+			result.WindowCorrectionDb = 20.0 * Math.Log10(SignalMath.ComputeRms(spectrum));
+			double[] leftInput = new double[result.Format.FftSize];
+			double[] rightInput = new double[result.Format.FftSize];
+			double[] leftOutput = new double[result.Format.FftSize];
+			double[] rightOutput = new double[result.Format.FftSize];
 			// Skips the leading FftLength samples so captured and sent spans line up.
-			Array.Copy(bnVar.LeftCoefficients, Parameters.FftLength, array3, 0, bnVar.Format.FftSize);
-			Array.Copy(bnVar.RightCoefficients, Parameters.FftLength, array4, 0, bnVar.Format.FftSize);
-			Array.Copy(bnVar.LeftSamples, Parameters.FftLength, array5, 0, bnVar.Format.FftSize);
-			Array.Copy(bnVar.RightSamples, Parameters.FftLength, array6, 0, bnVar.Format.FftSize);
-			bnVar.LeftSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(array3, bnVar.Format.WindowType, true, peak);
-			bnVar.LeftWeights = SpectrumAnalysis.ApplyWindowSpectrum(array5, bnVar.Format.WindowType, true, peak);
-			bnVar.RightSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(array4, bnVar.Format.WindowType, true, peak);
-			bnVar.RightWeights = SpectrumAnalysis.ApplyWindowSpectrum(array6, bnVar.Format.WindowType, true, peak);
-			for (int k = 0; k < bnVar.LeftSpectrum.Length; k++)
+			Array.Copy(result.LeftCoefficients, Parameters.FftLength, leftInput, 0, result.Format.FftSize);
+			Array.Copy(result.RightCoefficients, Parameters.FftLength, rightInput, 0, result.Format.FftSize);
+			Array.Copy(result.LeftSamples, Parameters.FftLength, leftOutput, 0, result.Format.FftSize);
+			Array.Copy(result.RightSamples, Parameters.FftLength, rightOutput, 0, result.Format.FftSize);
+			result.LeftSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(leftInput, result.Format.WindowType, true, peak);
+			result.LeftWeights = SpectrumAnalysis.ApplyWindowSpectrum(leftOutput, result.Format.WindowType, true, peak);
+			result.RightSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(rightInput, result.Format.WindowType, true, peak);
+			result.RightWeights = SpectrumAnalysis.ApplyWindowSpectrum(rightOutput, result.Format.WindowType, true, peak);
+			for (int k = 0; k < result.LeftSpectrum.Length; k++)
 			{
-				bnVar.LeftSpectrum[k] *= AppSettings.Gain;
-				bnVar.RightSpectrum[k] *= AppSettings.Gain;
+				result.LeftSpectrum[k] *= AppSettings.Gain;
+				result.RightSpectrum[k] *= AppSettings.Gain;
 			}
 			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10559), DateTime.Now.Subtract(now).TotalSeconds), ConsoleColor.White);
-			LastResult = bnVar;
+			LastResult = result;
 		}
 		catch (Exception ex)
 		{

@@ -7,8 +7,8 @@ internal class AnalyzerSettings
     /// The initial values come from AppSettings and bypass the FftSize setter's checks.
     /// </summary>
     private int fftSize = AppSettings.HalfRange;
-    private int hopSize = AppSettings.SampleRate;
-    private int displayRate = 26;
+    private int sampleRateHz = AppSettings.SampleRate;
+    private int maxInputLevelDbv = 26;
 
     internal QA401H.WindowTypes WindowType = QA401H.WindowTypes.Hann;
     public int ChannelCount;
@@ -16,16 +16,16 @@ internal class AnalyzerSettings
     public int SampleRate;
     public double MinFrequency = 20d;
     public double MaxFrequency = 20000d;
-    public bool EnableFilter = true;
+    public bool RoundFrequencies = true;
     public AveragingKind AveragingMode = AveragingKind.Linear;
     public double TimeoutMs = 1000d;
     public bool ShowLegend = true;
-    public bool AutoRange;
-    public bool Normalize;
-    public double SweepDuration = 1000d;
-    public double LowerLimitDb = -10d;
-    public double HoldTimeMs = 1000d;
-    public double FloorDb = -10d;
+    public bool Gen1Enabled;
+    public bool Gen2Enabled;
+    public double Gen1Frequency = 1000d;
+    public double Gen1AmplitudeDbv = -10d;
+    public double Gen2Frequency = 1000d;
+    public double Gen2AmplitudeDbv = -10d;
     public double StartFrequency;
     public double StopFrequency;
     public double ReferenceLevel;
@@ -52,7 +52,7 @@ internal class AnalyzerSettings
     public int RetryCount = 20;
     public FormatKind OutputFormat = FormatKind.Csv;
     public int BufferLength;
-    public int FftLength = 2048;
+    public int LeadInLength = 2048;
     public int HistoryDepth;
 
     internal int FftSize
@@ -75,40 +75,40 @@ internal class AnalyzerSettings
         }
     }
 
-    internal int HopSize
+    internal int SampleRateHz
     {
         get
         {
-            return hopSize;
+            return sampleRateHz;
         }
         set
         {
-            // No check is made here; HopRatio is hopSize/fftSize, so a hop of 1024 with an FFT of
-            // 4096 gives 0.25.
-            hopSize = value;
+            // No check is made here; BinWidthHz is sampleRateHz/fftSize, so 48000 Hz over 32768 samples
+            // gives about 1.46 Hz per bin.
+            sampleRateHz = value;
         }
     }
 
-    internal double HopRatio
+    internal double BinWidthHz
     {
         get
         {
-            return (double)hopSize / (double)fftSize;
+            return (double)sampleRateHz / (double)fftSize;
         }
     }
 
-    public int DisplayRate
+    public int MaxInputLevelDbv
     {
         get
         {
-            return displayRate;
+            return maxInputLevelDbv;
         }
         set
         {
-            displayRate = value;
-            // Signal analysis is enabled only when the display rate is exactly 26; any other value
-            // turns it off.
-            SignalAnalysis.SetEnabled(displayRate == 26);
+            maxInputLevelDbv = value;
+            // The attenuator is on only when the maximum input level is exactly 26 dBV; any other
+            // value turns it off.
+            SignalAnalysis.SetAttenuator(maxInputLevelDbv == 26);
         }
     }
 

@@ -301,7 +301,7 @@ class ApiServer
         lock (Lock2)
         {
             SignalAnalysis.Parameters = new AnalyzerSettings();
-            SignalAnalysis.Parameters.DisplayRate = 26;
+            SignalAnalysis.Parameters.MaxInputLevelDbv = 26;
         }
         Logger.WriteLineColored(LogLevel.Debug, "Settings->Default", ConsoleColor.Green);
         return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
@@ -334,7 +334,7 @@ class ApiServer
                     break;
             }
 
-            SignalAnalysis.Parameters.HopSize = Value;
+            SignalAnalysis.Parameters.SampleRateHz = Value;
             SignalAnalysis.ConfigureSampleRate(Value);
         }
 
@@ -362,7 +362,7 @@ class ApiServer
                 break;
         }
 
-        SignalAnalysis.Parameters.EnableFilter = (OnOff == "On") ? true : false;
+        SignalAnalysis.Parameters.RoundFrequencies = (OnOff == "On") ? true : false;
 
         return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
     }
@@ -407,14 +407,14 @@ class ApiServer
         switch (Generator)
         {
             case "Gen1":
-                SignalAnalysis.Parameters.AutoRange = (OnOff == "On") ? true : false;
-                SignalAnalysis.Parameters.SweepDuration = Frequency;
-                SignalAnalysis.Parameters.LowerLimitDb = Amplitude;
+                SignalAnalysis.Parameters.Gen1Enabled = (OnOff == "On") ? true : false;
+                SignalAnalysis.Parameters.Gen1Frequency = Frequency;
+                SignalAnalysis.Parameters.Gen1AmplitudeDbv = Amplitude;
                 break;
             case "Gen2":
-                SignalAnalysis.Parameters.Normalize = (OnOff == "On") ? true : false;
-                SignalAnalysis.Parameters.HoldTimeMs = Frequency;
-                SignalAnalysis.Parameters.FloorDb = Amplitude;
+                SignalAnalysis.Parameters.Gen2Enabled = (OnOff == "On") ? true : false;
+                SignalAnalysis.Parameters.Gen2Frequency = Frequency;
+                SignalAnalysis.Parameters.Gen2AmplitudeDbv = Amplitude;
                 break;
             default:
                 SizeError("'Gen1' or 'Gen2' are the only valid settings for Generator");
@@ -472,7 +472,7 @@ class ApiServer
 
         lock (Lock2)
         {
-            SignalAnalysis.Parameters.DisplayRate = MaxInputLevelDbv;
+            SignalAnalysis.Parameters.MaxInputLevelDbv = MaxInputLevelDbv;
             return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
         }
     }
@@ -526,19 +526,19 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
         if (MinFreq < 1)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
-        if(MaxFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if(MaxFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         double snrLeft = SignalMath.ComputeSnrDb
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq, 0.0
             );
         double snrRight = SignalMath.ComputeSnrDb
             (
                 SignalAnalysis.LastResult.RightSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq, 0.0
             );
         UIntRangeValue result = new UIntRangeValue();
@@ -588,8 +588,8 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
     "{\"SessionId\":\"286930\", \"Left\":\"0.001698239\", \"Right\":\"0.00153382\"}")]
     public UIntRangeValue GetThdPct(double FundFreq, double MaxFreq)
     {
-        double thdLeft = SignalMath.CalculateThdPercent(SignalAnalysis.LastResult.LeftSpectrum, FundFreq, MaxFreq, SignalAnalysis.Parameters.HopRatio);
-        double thdRight = SignalMath.CalculateThdPercent(SignalAnalysis.LastResult.RightSpectrum, FundFreq, MaxFreq, SignalAnalysis.Parameters.HopRatio);
+        double thdLeft = SignalMath.CalculateThdPercent(SignalAnalysis.LastResult.LeftSpectrum, FundFreq, MaxFreq, SignalAnalysis.Parameters.BinWidthHz);
+        double thdRight = SignalMath.CalculateThdPercent(SignalAnalysis.LastResult.RightSpectrum, FundFreq, MaxFreq, SignalAnalysis.Parameters.BinWidthHz);
 
 
         UIntRangeValue result = new UIntRangeValue();
@@ -621,19 +621,19 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
         if (MinFreq < 1)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
-        if(MaxFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if(MaxFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         double thdnLeft = SignalMath.ComputeSinadDb
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
         double thdnRight = SignalMath.ComputeSinadDb
             (
                 SignalAnalysis.LastResult.RightSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
         UIntRangeValue result = new UIntRangeValue();
@@ -664,19 +664,19 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
         if (MinFreq < 1)
             SizeError("MinFreq must be 1 or greater and less than MaxFreq");
-        if (MaxFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if (MaxFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         double thdnLeft = SignalMath.ComputeSinadPercent
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
         double thdnRight = SignalMath.ComputeSinadPercent
             (
                 SignalAnalysis.LastResult.RightSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
         UIntRangeValue result = new UIntRangeValue();
@@ -704,27 +704,27 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
         if (StartFreq < 1)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
-        if (EndFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if (EndFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("EndFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 StartFreq, EndFreq
             ));
 
         double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
         (
             SignalAnalysis.LastResult.RightSpectrum,
-            SignalAnalysis.Parameters.HopRatio,
+            SignalAnalysis.Parameters.BinWidthHz,
             StartFreq, EndFreq
         ));
 
         rmsLeft -= SignalAnalysis.LastResult.WindowCorrectionDb;
         rmsRight -= SignalAnalysis.LastResult.WindowCorrectionDb;
 
-        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -756,7 +756,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
         if (StartFreq < 1)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
-        if (EndFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if (EndFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         // Get weighted FFTs
@@ -767,14 +767,14 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
             (
                 leftFreq,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 StartFreq, EndFreq
             ));
 
         double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
         (
             rightFreq,
-            SignalAnalysis.Parameters.HopRatio,
+            SignalAnalysis.Parameters.BinWidthHz,
             StartFreq, EndFreq
         ));
 
@@ -782,7 +782,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         rmsLeft -= SignalAnalysis.LastResult.WindowCorrectionDb;
         rmsRight -= SignalAnalysis.LastResult.WindowCorrectionDb;
 
-        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -814,24 +814,24 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
         if (StartFreq < 1)
             SizeError("StartFreq must be 1 or greater and less than EndFreq");
-        if (EndFreq > 0.5 * SignalAnalysis.Parameters.HopSize)
+        if (EndFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("EndFreq must be below the Nyquist frequency (0.5 sample rate)");
 
         double rmsLeft = 20.0 * Math.Log10(SignalMath.GetPeakInRange
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
-                SignalAnalysis.Parameters.HopRatio,
+                SignalAnalysis.Parameters.BinWidthHz,
                 StartFreq, EndFreq
             ));
 
         double rmsRight = 20.0 * Math.Log10(SignalMath.GetPeakInRange
         (
             SignalAnalysis.LastResult.RightSpectrum,
-            SignalAnalysis.Parameters.HopRatio,
+            SignalAnalysis.Parameters.BinWidthHz,
             StartFreq, EndFreq
         ));
 
-        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26)
         {
             rmsLeft += 20;
             rmsRight += 20;
@@ -863,15 +863,15 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.LeftSamples,
             SignalAnalysis.LastResult.LeftCoefficients,
-            SignalAnalysis.Parameters.SweepDuration,
-            SignalAnalysis.Parameters.HopSize,
+            SignalAnalysis.Parameters.Gen1Frequency,
+            SignalAnalysis.Parameters.SampleRateHz,
             out lLeftDeg, out lLeftDb, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.RightSamples,
             SignalAnalysis.LastResult.RightCoefficients,
-            SignalAnalysis.Parameters.SweepDuration,
-            SignalAnalysis.Parameters.HopSize,
+            SignalAnalysis.Parameters.Gen1Frequency,
+            SignalAnalysis.Parameters.SampleRateHz,
             out lRightDeg, out lRightDb, out lRightSec);
 
         UIntRangeValue result = new UIntRangeValue();
@@ -901,15 +901,15 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.LeftSamples,
             SignalAnalysis.LastResult.LeftCoefficients,
-            SignalAnalysis.Parameters.SweepDuration,
-            SignalAnalysis.Parameters.HopSize,
+            SignalAnalysis.Parameters.Gen1Frequency,
+            SignalAnalysis.Parameters.SampleRateHz,
             out lLeftDeg, out lLeftDb, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.RightSamples,
             SignalAnalysis.LastResult.RightCoefficients,
-            SignalAnalysis.Parameters.SweepDuration,
-            SignalAnalysis.Parameters.HopSize,
+            SignalAnalysis.Parameters.Gen1Frequency,
+            SignalAnalysis.Parameters.SampleRateHz,
             out lRightDeg, out lRightDb, out lRightSec);
 
         UIntRangeValue result = new UIntRangeValue();
@@ -929,7 +929,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var result = new SpectrumData();
 
         result.Id = SignalAnalysis.LastResult.SessionId;
-        result.Gain = SignalAnalysis.LastResult.Format.HopRatio;
+        result.Gain = SignalAnalysis.LastResult.Format.BinWidthHz;
         result.LeftSamples = SignalAnalysis.LastResult.LeftSpectrum;
         result.RightSamples = SignalAnalysis.LastResult.RightSpectrum;
         result.Channel = SignalAnalysis.LastResult.Format.FftSize;
@@ -947,11 +947,11 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double[] lInput1 = new double[SignalAnalysis.LastResult.Format.FftSize];
         double[] lInput2 = new double[SignalAnalysis.LastResult.Format.FftSize];
 
-        Array.Copy(SignalAnalysis.LastResult.LeftCoefficients, SignalAnalysis.LastResult.Format.FftLength, lInput1, 0, lInput1.Length);
-        Array.Copy(SignalAnalysis.LastResult.RightCoefficients, SignalAnalysis.LastResult.Format.FftLength, lInput2, 0, lInput2.Length);
+        Array.Copy(SignalAnalysis.LastResult.LeftCoefficients, SignalAnalysis.LastResult.Format.LeadInLength, lInput1, 0, lInput1.Length);
+        Array.Copy(SignalAnalysis.LastResult.RightCoefficients, SignalAnalysis.LastResult.Format.LeadInLength, lInput2, 0, lInput2.Length);
 
         double lScale = 3.59469924;
-        if (SignalAnalysis.LastResult.Format.DisplayRate == 26)
+        if (SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26)
         {
             lScale *= 10; // Convert to 25.2 dBV FS range from 5.2 dBV
         }
@@ -969,7 +969,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var retVal = new SpectrumData();
 
         retVal.Id = SignalAnalysis.LastResult.SessionId;
-        retVal.Gain = 1.0 / SignalAnalysis.LastResult.Format.HopSize;
+        retVal.Gain = 1.0 / SignalAnalysis.LastResult.Format.SampleRateHz;
         retVal.LeftSamples = lInput1;
         retVal.RightSamples = lInput2;
         retVal.Channel = SignalAnalysis.LastResult.Format.FftSize;
@@ -999,7 +999,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
         ChartRenderer graph = new ChartRenderer(640, 480,
             Channel == 0 ? SignalAnalysis.LastResult.LeftSpectrum : SignalAnalysis.LastResult.RightSpectrum,
-            SignalAnalysis.LastResult.Format.DisplayRate == 26 ? 20 : 0);
+            SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26 ? 20 : 0);
 
         return graph.GetBitmap();
     }
@@ -1028,7 +1028,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double[] leftFreq, rightFreq;
         PerformAudioWeightings(SignalAnalysis.LastResult.LeftSpectrum, SignalAnalysis.LastResult.RightSpectrum, out leftFreq, out rightFreq);
 
-        ChartRenderer graph = new ChartRenderer(640, 480, Channel == 0 ? leftFreq : rightFreq, SignalAnalysis.LastResult.Format.DisplayRate == 26 ? 20 : 0);
+        ChartRenderer graph = new ChartRenderer(640, 480, Channel == 0 ? leftFreq : rightFreq, SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26 ? 20 : 0);
         return graph.GetBitmap();
     }
 
@@ -1133,7 +1133,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
 
         for (int i = 0; i < size; i++)
         {
-            double gain = weighting.InterpolateOutput(i * SignalAnalysis.Parameters.HopRatio);
+            double gain = weighting.InterpolateOutput(i * SignalAnalysis.Parameters.BinWidthHz);
             leftFreqOut[i] = leftAudio[i] * gain;
             rightFreqOut[i] = rightAudio[i] * gain;
         }

@@ -29,7 +29,7 @@ internal class Program
     Logger.WriteLineColored(LogLevel.Info, StringResources.GetString(11055), System.ConsoleColor.White);
     try {
       SignalAnalysis.ConfigureSampleRate(AppSettings.SampleRate);
-      SignalAnalysis.Parameters.DisplayRate = 26;
+      SignalAnalysis.Parameters.MaxInputLevelDbv = 26;
       while (true) {
         // KeyAvailable keeps this check non-blocking. The register write every 500 ms keeps the
         // device alive until X is pressed.
@@ -39,7 +39,7 @@ internal class Program
         System.Threading.Thread.Sleep(500);
         UsbBridge.WriteRegister(0, 0u);
       }
-      SignalAnalysis.Parameters.DisplayRate = 26;
+      SignalAnalysis.Parameters.MaxInputLevelDbv = 26;
     }
     catch (System.Exception ex) {
       // A failure inside the loop still falls through to Disconnect and the closing log line.

@@ -50,9 +50,9 @@ internal static class SignalAnalysis
 		UsbBridge.SetBits(4, 4u);
 	}
 
-	public static void SetEnabled(bool enabled)
+	public static void SetAttenuator(bool attenuate)
 	{
-		if (enabled)
+		if (attenuate)
 		{
 			UsbBridge.ClearBits(5, 2u);
 		}
@@ -82,13 +82,13 @@ internal static class SignalAnalysis
 		try
 		{
 			DateTime now = DateTime.Now;
-			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10682), Parameters.HopSize, Parameters.FftSize, Parameters.HopRatio, Parameters.WindowType, Parameters.EnableFilter, Parameters.DisplayRate == 26), ConsoleColor.White);
+			Logger.WriteLineColored(LogLevel.Info, string.Format(StringResources.GetString(10682), Parameters.SampleRateHz, Parameters.FftSize, Parameters.BinWidthHz, Parameters.WindowType, Parameters.RoundFrequencies, Parameters.MaxInputLevelDbv == 26), ConsoleColor.White);
 			DoubleArrayCodec result = new DoubleArrayCodec();
 			result.Format = Parameters.Clone();
 			result.SessionId = NextSessionId();
 			// Each channel buffer holds the analysed span plus the leading offset plus
 			// AppSettings.FftSize extra samples.
-			int sampleCount = result.Format.FftSize + result.Format.FftLength + AppSettings.FftSize;
+			int sampleCount = result.Format.FftSize + result.Format.LeadInLength + AppSettings.FftSize;
 			result.LeftSamples = new double[sampleCount];
 			result.RightSamples = new double[sampleCount];
 			// Caller samples are used only if both channels are given and each has exactly FftSize
@@ -98,7 +98,7 @@ internal static class SignalAnalysis
 				Logger.WriteLineColored(LogLevel.Trace, StringResources.GetString(10538), ConsoleColor.Green);
 				Exporter.CopyChannels(result, left, right);
 			}
-			else if (result.Format.AutoRange || result.Format.Normalize)
+			else if (result.Format.Gen1Enabled || result.Format.Gen2Enabled)
 			{
 				Exporter.RenderSignal(result);
 			}
@@ -154,19 +154,19 @@ internal static class SignalAnalysis
 				result.LeftCoefficients[j] = 0.0 - result.LeftCoefficients[j];
 				result.RightCoefficients[j] = 0.0 - result.RightCoefficients[j];
 			}
-			double peak = SpectrumAnalysis.FindPeakMagnitude(result.Format.WindowType, result.Format.HopSize, result.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
+			double peak = SpectrumAnalysis.FindPeakMagnitude(result.Format.WindowType, result.Format.SampleRateHz, result.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
 			double[] spectrum = SpectrumAnalysis.ApplyWindowSpectrum(reference, result.Format.WindowType, true, peak);
-			SignalMath.GetPeakInRange(spectrum, result.Format.HopRatio, 100.0, 2000.0);
+			SignalMath.GetPeakInRange(spectrum, result.Format.BinWidthHz, 100.0, 2000.0);
 			result.WindowCorrectionDb = 20.0 * Math.Log10(SignalMath.ComputeRms(spectrum));
 			double[] leftInput = new double[result.Format.FftSize];
 			double[] rightInput = new double[result.Format.FftSize];
 			double[] leftOutput = new double[result.Format.FftSize];
 			double[] rightOutput = new double[result.Format.FftSize];
-			// Skips the leading FftLength samples so captured and sent spans line up.
-			Array.Copy(result.LeftCoefficients, Parameters.FftLength, leftInput, 0, result.Format.FftSize);
-			Array.Copy(result.RightCoefficients, Parameters.FftLength, rightInput, 0, result.Format.FftSize);
-			Array.Copy(result.LeftSamples, Parameters.FftLength, leftOutput, 0, result.Format.FftSize);
-			Array.Copy(result.RightSamples, Parameters.FftLength, rightOutput, 0, result.Format.FftSize);
+			// Skips the leading LeadInLength samples so captured and sent spans line up.
+			Array.Copy(result.LeftCoefficients, Parameters.LeadInLength, leftInput, 0, result.Format.FftSize);
+			Array.Copy(result.RightCoefficients, Parameters.LeadInLength, rightInput, 0, result.Format.FftSize);
+			Array.Copy(result.LeftSamples, Parameters.LeadInLength, leftOutput, 0, result.Format.FftSize);
+			Array.Copy(result.RightSamples, Parameters.LeadInLength, rightOutput, 0, result.Format.FftSize);
 			result.LeftSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(leftInput, result.Format.WindowType, true, peak);
 			result.LeftWeights = SpectrumAnalysis.ApplyWindowSpectrum(leftOutput, result.Format.WindowType, true, peak);
 			result.RightSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(rightInput, result.Format.WindowType, true, peak);

@@ -22,7 +22,7 @@ public class SettingsTests : StartedProgram
         Send("PUT", "Settings/Input/Max/6");
         Assert.Equal(HttpStatusCode.OK, Send("PUT", "Settings/Default"));
         Assert.Equal(32768, SignalAnalysis.Parameters.FftSize);
-        Assert.False(SignalAnalysis.Parameters.AutoRange);
+        Assert.False(SignalAnalysis.Parameters.Gen1Enabled);
         Acquire("Gen1/On/1000/-10");
         Assert.Equal(-10.0, Server.GetRmsDbv(20, 20000).Max, 0.01);
     }

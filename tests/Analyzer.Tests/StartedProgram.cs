@@ -27,7 +27,7 @@ public abstract class StartedProgram
         System.Threading.Thread.Sleep(200);
         Assert.True(UsbBridge.Connect(5824, 20007));
         SignalAnalysis.ConfigureSampleRate(AppSettings.SampleRate);
-        SignalAnalysis.Parameters.DisplayRate = 26;
+        SignalAnalysis.Parameters.MaxInputLevelDbv = 26;
         return server;
     }
 

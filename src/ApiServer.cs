@@ -25,9 +25,9 @@ class ApiServer
         public string Route;
         public string Parameters;
         public string Description;
-        public RouteAttribute(string v, string p, string a, string h)
+        public RouteAttribute(string method, string route, string parameters, string description)
         {
-            Method = v; Route = p; Parameters = a; Description = h;
+            Method = method; Route = route; Parameters = parameters; Description = description;
         }
     }
 
@@ -270,8 +270,8 @@ class ApiServer
     public UIntDoubleValue GetVersion()
     { 
         var result = new UIntDoubleValue();
-        result.Code = SignalAnalysis.LastResult.SessionId;
-        result.Level = Convert.ToDouble(StringResources.GetString(2960));
+        result.Id = SignalAnalysis.LastResult.SessionId;
+        result.Value = Convert.ToDouble(StringResources.GetString(2960));
         return result;
     }
 
@@ -362,7 +362,7 @@ class ApiServer
                 break;
         }
 
-        SignalAnalysis.Parameters.RoundFrequencies = (OnOff == "On") ? true : false;
+        SignalAnalysis.Parameters.RoundFrequencies = OnOff == "On";
 
         return new UIntValue { Value = SignalAnalysis.LastResult.SessionId };
     }
@@ -407,12 +407,12 @@ class ApiServer
         switch (Generator)
         {
             case "Gen1":
-                SignalAnalysis.Parameters.Gen1Enabled = (OnOff == "On") ? true : false;
+                SignalAnalysis.Parameters.Gen1Enabled = OnOff == "On";
                 SignalAnalysis.Parameters.Gen1Frequency = Frequency;
                 SignalAnalysis.Parameters.Gen1AmplitudeDbv = Amplitude;
                 break;
             case "Gen2":
-                SignalAnalysis.Parameters.Gen2Enabled = (OnOff == "On") ? true : false;
+                SignalAnalysis.Parameters.Gen2Enabled = OnOff == "On";
                 SignalAnalysis.Parameters.Gen2Frequency = Frequency;
                 SignalAnalysis.Parameters.Gen2AmplitudeDbv = Amplitude;
                 break;
@@ -857,22 +857,22 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         "<p style=\"background:silver\"><code>{\"SessionId\":\"286930\", \"Left\":\"-0.30\", \"Right\":\"-0.45\"}</code></p>")]
     public UIntRangeValue GetPhaseDegrees()
     {
-        double lLeftDeg, lLeftDb, lLeftSec;
-        double lRightDeg, lRightDb, lRightSec;
+        double lLeftDeg, lLeftOffset, lLeftSec;
+        double lRightDeg, lRightOffset, lRightSec;
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.LeftSamples,
-            SignalAnalysis.LastResult.LeftCoefficients,
+            SignalAnalysis.LastResult.LeftInputSamples,
             SignalAnalysis.Parameters.Gen1Frequency,
             SignalAnalysis.Parameters.SampleRateHz,
-            out lLeftDeg, out lLeftDb, out lLeftSec);
+            out lLeftDeg, out lLeftOffset, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.RightSamples,
-            SignalAnalysis.LastResult.RightCoefficients,
+            SignalAnalysis.LastResult.RightInputSamples,
             SignalAnalysis.Parameters.Gen1Frequency,
             SignalAnalysis.Parameters.SampleRateHz,
-            out lRightDeg, out lRightDb, out lRightSec);
+            out lRightDeg, out lRightOffset, out lRightSec);
 
         UIntRangeValue result = new UIntRangeValue();
         result.Id = SignalAnalysis.LastResult.SessionId;
@@ -895,22 +895,22 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         "The -13.4e-6 indicates the input lags the output by 13.4 uS")]
     public UIntRangeValue GetPhaseSeconds()
     {
-        double lLeftDeg, lLeftDb, lLeftSec;
-        double lRightDeg, lRightDb, lRightSec;
+        double lLeftDeg, lLeftOffset, lLeftSec;
+        double lRightDeg, lRightOffset, lRightSec;
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.LeftSamples,
-            SignalAnalysis.LastResult.LeftCoefficients,
+            SignalAnalysis.LastResult.LeftInputSamples,
             SignalAnalysis.Parameters.Gen1Frequency,
             SignalAnalysis.Parameters.SampleRateHz,
-            out lLeftDeg, out lLeftDb, out lLeftSec);
+            out lLeftDeg, out lLeftOffset, out lLeftSec);
 
         SignalMath.ComputePhaseStatistics(
             SignalAnalysis.LastResult.RightSamples,
-            SignalAnalysis.LastResult.RightCoefficients,
+            SignalAnalysis.LastResult.RightInputSamples,
             SignalAnalysis.Parameters.Gen1Frequency,
             SignalAnalysis.Parameters.SampleRateHz,
-            out lRightDeg, out lRightDb, out lRightSec);
+            out lRightDeg, out lRightOffset, out lRightSec);
 
         UIntRangeValue result = new UIntRangeValue();
         result.Id = SignalAnalysis.LastResult.SessionId;
@@ -929,10 +929,10 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var result = new SpectrumData();
 
         result.Id = SignalAnalysis.LastResult.SessionId;
-        result.Gain = SignalAnalysis.LastResult.Format.BinWidthHz;
+        result.Dx = SignalAnalysis.LastResult.Format.BinWidthHz;
         result.LeftSamples = SignalAnalysis.LastResult.LeftSpectrum;
         result.RightSamples = SignalAnalysis.LastResult.RightSpectrum;
-        result.Channel = SignalAnalysis.LastResult.Format.FftSize;
+        result.Length = SignalAnalysis.LastResult.Format.FftSize;
 
             return result;
     }
@@ -947,8 +947,8 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         double[] lInput1 = new double[SignalAnalysis.LastResult.Format.FftSize];
         double[] lInput2 = new double[SignalAnalysis.LastResult.Format.FftSize];
 
-        Array.Copy(SignalAnalysis.LastResult.LeftCoefficients, SignalAnalysis.LastResult.Format.LeadInLength, lInput1, 0, lInput1.Length);
-        Array.Copy(SignalAnalysis.LastResult.RightCoefficients, SignalAnalysis.LastResult.Format.LeadInLength, lInput2, 0, lInput2.Length);
+        Array.Copy(SignalAnalysis.LastResult.LeftInputSamples, SignalAnalysis.LastResult.Format.LeadInLength, lInput1, 0, lInput1.Length);
+        Array.Copy(SignalAnalysis.LastResult.RightInputSamples, SignalAnalysis.LastResult.Format.LeadInLength, lInput2, 0, lInput2.Length);
 
         double lScale = 3.59469924;
         if (SignalAnalysis.LastResult.Format.MaxInputLevelDbv == 26)
@@ -969,10 +969,10 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         var retVal = new SpectrumData();
 
         retVal.Id = SignalAnalysis.LastResult.SessionId;
-        retVal.Gain = 1.0 / SignalAnalysis.LastResult.Format.SampleRateHz;
+        retVal.Dx = 1.0 / SignalAnalysis.LastResult.Format.SampleRateHz;
         retVal.LeftSamples = lInput1;
         retVal.RightSamples = lInput2;
-        retVal.Channel = SignalAnalysis.LastResult.Format.FftSize;
+        retVal.Length = SignalAnalysis.LastResult.Format.FftSize;
 
         return retVal;
     }

@@ -57,12 +57,12 @@ internal class UIntIntValue : ValueBase
 }
 internal class UIntDoubleValue : ValueBase
 {
-    public uint Code;
-    public double Level;
+    public uint Id;
+    public double Value;
 
     public override string asJsonString()
     {
-        return string.Format(CultureInfo.InvariantCulture, StringResources.GetString(11739), Code, Level);
+        return string.Format(CultureInfo.InvariantCulture, StringResources.GetString(11739), Id, Value);
     }
 }
 internal class UIntRangeValue : ValueBase
@@ -79,8 +79,8 @@ internal class UIntRangeValue : ValueBase
 internal class SpectrumData : ValueBase
 {
     public uint Id;
-    public int Channel;
-    public double Gain;
+    public int Length;
+    public double Dx;
     public double[] LeftSamples;
     public double[] RightSamples;
 
@@ -91,7 +91,7 @@ internal class SpectrumData : ValueBase
         string l = Convert.ToBase64String(this.getByteArray(LeftSamples));
         string r = Convert.ToBase64String(this.getByteArray(RightSamples));
         string json =
-            string.Format(CultureInfo.InvariantCulture, StringResources.GetString(11703), new object[] { Id, Channel, Gain, l, r });
+            string.Format(CultureInfo.InvariantCulture, StringResources.GetString(11703), new object[] { Id, Length, Dx, l, r });
 
         return json;
     }

@@ -7,12 +7,12 @@ internal class DoubleArrayCodec
 
     public double[] LeftSamples;
     public double[] RightSamples;
-    public double[] LeftCoefficients;
-    public double[] RightCoefficients;
+    public double[] LeftInputSamples;
+    public double[] RightInputSamples;
     public double[] LeftSpectrum;
     public double[] RightSpectrum;
-    public double[] LeftWeights;
-    public double[] RightWeights;
+    public double[] LeftOutputSpectrum;
+    public double[] RightOutputSpectrum;
 
     public bool FlagOne;
     public bool FlagTwo;

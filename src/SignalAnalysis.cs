@@ -147,12 +147,12 @@ internal static class SignalAnalysis
 				UsbBridge.Write(outputBytes);
 				inputBytes = UsbBridge.DequeueReadResult();
 			}
-			DoubleArrayCodec.DecodeSamples(inputBytes, out result.LeftCoefficients, out result.RightCoefficients);
-			for (int j = 0; j < result.LeftCoefficients.Length; j++)
+			DoubleArrayCodec.DecodeSamples(inputBytes, out result.LeftInputSamples, out result.RightInputSamples);
+			for (int j = 0; j < result.LeftInputSamples.Length; j++)
 			{
 				// Both captured channels are sign-inverted before analysis.
-				result.LeftCoefficients[j] = 0.0 - result.LeftCoefficients[j];
-				result.RightCoefficients[j] = 0.0 - result.RightCoefficients[j];
+				result.LeftInputSamples[j] = 0.0 - result.LeftInputSamples[j];
+				result.RightInputSamples[j] = 0.0 - result.RightInputSamples[j];
 			}
 			double peak = SpectrumAnalysis.FindPeakMagnitude(result.Format.WindowType, result.Format.SampleRateHz, result.Format.FftSize, Math.Sqrt(2.0), out double[] reference);
 			double[] spectrum = SpectrumAnalysis.ApplyWindowSpectrum(reference, result.Format.WindowType, true, peak);
@@ -163,14 +163,14 @@ internal static class SignalAnalysis
 			double[] leftOutput = new double[result.Format.FftSize];
 			double[] rightOutput = new double[result.Format.FftSize];
 			// Skips the leading LeadInLength samples so captured and sent spans line up.
-			Array.Copy(result.LeftCoefficients, Parameters.LeadInLength, leftInput, 0, result.Format.FftSize);
-			Array.Copy(result.RightCoefficients, Parameters.LeadInLength, rightInput, 0, result.Format.FftSize);
+			Array.Copy(result.LeftInputSamples, Parameters.LeadInLength, leftInput, 0, result.Format.FftSize);
+			Array.Copy(result.RightInputSamples, Parameters.LeadInLength, rightInput, 0, result.Format.FftSize);
 			Array.Copy(result.LeftSamples, Parameters.LeadInLength, leftOutput, 0, result.Format.FftSize);
 			Array.Copy(result.RightSamples, Parameters.LeadInLength, rightOutput, 0, result.Format.FftSize);
 			result.LeftSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(leftInput, result.Format.WindowType, true, peak);
-			result.LeftWeights = SpectrumAnalysis.ApplyWindowSpectrum(leftOutput, result.Format.WindowType, true, peak);
+			result.LeftOutputSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(leftOutput, result.Format.WindowType, true, peak);
 			result.RightSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(rightInput, result.Format.WindowType, true, peak);
-			result.RightWeights = SpectrumAnalysis.ApplyWindowSpectrum(rightOutput, result.Format.WindowType, true, peak);
+			result.RightOutputSpectrum = SpectrumAnalysis.ApplyWindowSpectrum(rightOutput, result.Format.WindowType, true, peak);
 			for (int k = 0; k < result.LeftSpectrum.Length; k++)
 			{
 				result.LeftSpectrum[k] *= AppSettings.Gain;

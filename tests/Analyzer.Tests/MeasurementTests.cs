@@ -45,11 +45,11 @@ public class MeasurementTests : StartedProgram
         Acquire("Gen1/On/1000/-10");
         SpectrumData freq = Server.GetFrequencyData();
         Assert.Equal(16384, freq.LeftSamples.Length);
-        Assert.Equal(48000.0 / 32768, freq.Gain);
-        Assert.Equal(1000, Array.IndexOf(freq.RightSamples, freq.RightSamples.Max()) * freq.Gain, freq.Gain);
+        Assert.Equal(48000.0 / 32768, freq.Dx);
+        Assert.Equal(1000, Array.IndexOf(freq.RightSamples, freq.RightSamples.Max()) * freq.Dx, freq.Dx);
         SpectrumData time = Server.GetTimeData();
         Assert.Equal(32768, time.LeftSamples.Length);
-        Assert.Equal(1.0 / 48000, time.Gain);
+        Assert.Equal(1.0 / 48000, time.Dx);
         Assert.Equal(0.447, time.LeftSamples.Max(), 0.002);
     }
 

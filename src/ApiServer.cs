@@ -624,13 +624,13 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         if(MaxFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
-        double thdnLeft = SignalMath.ComputeSinadDb
+        double thdnLeft = SignalMath.ComputeThdnDb
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
                 SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
-        double thdnRight = SignalMath.ComputeSinadDb
+        double thdnRight = SignalMath.ComputeThdnDb
             (
                 SignalAnalysis.LastResult.RightSpectrum,
                 SignalAnalysis.Parameters.BinWidthHz,
@@ -667,13 +667,13 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         if (MaxFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("MaxFreq must be below the Nyquist frequency (0.5 sample rate)");
 
-        double thdnLeft = SignalMath.ComputeSinadPercent
+        double thdnLeft = SignalMath.ComputeThdnPercent
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
                 SignalAnalysis.Parameters.BinWidthHz,
                 FundFreq, MinFreq, MaxFreq
             );
-        double thdnRight = SignalMath.ComputeSinadPercent
+        double thdnRight = SignalMath.ComputeThdnPercent
             (
                 SignalAnalysis.LastResult.RightSpectrum,
                 SignalAnalysis.Parameters.BinWidthHz,
@@ -707,14 +707,14 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         if (EndFreq > 0.5 * SignalAnalysis.Parameters.SampleRateHz)
             SizeError("EndFreq must be below the Nyquist frequency (0.5 sample rate)");
 
-        double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
+        double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInFrequencyRange
             (
                 SignalAnalysis.LastResult.LeftSpectrum,
                 SignalAnalysis.Parameters.BinWidthHz,
                 StartFreq, EndFreq
             ));
 
-        double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
+        double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInFrequencyRange
         (
             SignalAnalysis.LastResult.RightSpectrum,
             SignalAnalysis.Parameters.BinWidthHz,
@@ -764,14 +764,14 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
         PerformAudioWeightings(SignalAnalysis.LastResult.LeftSpectrum, SignalAnalysis.LastResult.RightSpectrum, out leftFreq, out rightFreq);
 
         // Compute power of each FFT
-        double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
+        double rmsLeft = 20.0 * Math.Log10(SignalMath.ComputeRmsInFrequencyRange
             (
                 leftFreq,
                 SignalAnalysis.Parameters.BinWidthHz,
                 StartFreq, EndFreq
             ));
 
-        double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInTimeRange
+        double rmsRight = 20.0 * Math.Log10(SignalMath.ComputeRmsInFrequencyRange
         (
             rightFreq,
             SignalAnalysis.Parameters.BinWidthHz,

@@ -38,7 +38,7 @@ class SignalMath
         return Math.Sqrt(v);
     }
 
-    public static double ComputeRmsInTimeRange(double[] abVals, double rbw_used, double startHz, double stopHz)
+    public static double ComputeRmsInFrequencyRange(double[] abVals, double rbw_used, double startHz, double stopHz)
     {
         // Floor on the start and Ceiling on the stop widen the range to whole bins, e.g. 995..1005
         // Hz at 10 Hz per bin gives bins 99..101.
@@ -154,17 +154,14 @@ class SignalMath
             abVals[nBin + 2]}).Max();
     }
 
-    public static double GetMaxInWindow(double[] ab, double rbw_used, double startHz, double stopHz)
+    public static double GetMaxInWindow(double[] ab, double rbw_used, double centerHz, double halfWidthHz)
     {
 
         if (ab == null || ab.Length == 0) return double.NaN;
 
-        int binStart = (int)Math.Round(startHz / rbw_used);
-        int binStop = (int)Math.Round(stopHz / rbw_used);
-        int n1 = binStart;
-        int n2 = binStop;
-        // stopHz is used here as a half width around startHz, so the window is bins n1-n2..n1+n2,
-        // clamped to the array.
+        int n1 = (int)Math.Round(centerHz / rbw_used);
+        int n2 = (int)Math.Round(halfWidthHz / rbw_used);
+        // The window is bins n1-n2..n1+n2, clamped to the array.
         int start = n1 - n2 > 0 ? n1 - n2 : 0;
         int stop = n1 + n2 < ab.Length - 1 ? n1 + n2 : ab.Length - 1;
         List<double> list = new List<double>();
@@ -176,7 +173,7 @@ class SignalMath
         return double.NegativeInfinity;
     }
 
-    public static double FindDominantPeak(Calibration adc, double startHz, double stopHz, out double freq_S)
+    public static double FindDominantPeak(Calibration adc, double centerHz, double halfWidthHz, out double freq_S)
     {
         if (adc == null || adc.Count == 0)
         {
@@ -186,23 +183,22 @@ class SignalMath
 
         // The bin spacing is taken from the first two points, which assumes uniform frequency
         // steps and at least two points.
-        double num = adc[1].Key - adc[0].Key;
-        int num2 = (int)Math.Round(startHz / num);
-        int num3 = (int)Math.Round(stopHz / num);
-        int num4;
-        if (num2 - num3 > 0)
+        double binWidth = adc[1].Key - adc[0].Key;
+        int centerBin = (int)Math.Round(centerHz / binWidth);
+        int halfWidthBins = (int)Math.Round(halfWidthHz / binWidth);
+        int start;
+        if (centerBin - halfWidthBins > 0)
         {
-            num4 = num2 - num3;
+            start = centerBin - halfWidthBins;
         }
         else
         {
-            num4 = 0;
+            start = 0;
         }
 
-        // As in GetMaxInWindow, stopHz acts as a half width around startHz.
-        int num5 = ((num2 + num3 < adc.Count - 1) ? (num2 + num3) : (adc.Count - 1));
+        int stop = ((centerBin + halfWidthBins < adc.Count - 1) ? (centerBin + halfWidthBins) : (adc.Count - 1));
         List<SpectrumPoint> list = new List<SpectrumPoint>();
-        for (int i = num4; i <= num5; i++)
+        for (int i = start; i <= stop; i++)
         {
             list.Add(new SpectrumPoint(adc[i].Key, adc[i].Value));
         }
@@ -239,21 +235,18 @@ class SignalMath
         return 100 * Math.Sqrt(v) / s;
     }
 
-    public static double ComputeThdDb(double[] ab, double rbw_used, double limit, double dBV)
+    public static double ComputeThdDb(double[] abVals, double fundamentalHz, double stopHz, double rbw_used)
     {
-        // The arguments are passed positionally as (fundamental, stop, rbw), so ab, rbw_used,
-        // limit and dBV take those meanings in that order.
-        double dRange = CalculateThdPercent(ab, rbw_used, limit, dBV);
-        return PercentToDecibels(dRange);
+        double thdPercent = CalculateThdPercent(abVals, fundamentalHz, stopHz, rbw_used);
+        return PercentToDecibels(thdPercent);
     }
 
-    public static double ComputeSinadPercent(double[] abVals, double rbw_used, double startHz, double stopHz, double notchBandwidthHz)
+    public static double ComputeThdnPercent(double[] abVals, double rbw_used, double fundamentalHz, double startHz, double stopHz)
     {
-        // The arguments are passed positionally as (rbw, fundamental, start, stop).
-        return DecibelsToPercent(ComputeSinadDb(abVals, rbw_used, startHz, stopHz, notchBandwidthHz));
+        return DecibelsToPercent(ComputeThdnDb(abVals, rbw_used, fundamentalHz, startHz, stopHz));
     }
 
-    public static double ComputeSinadDb(double[] abVals, double rbw_used, double fundamentalHz, double startHz, double stopHz)
+    public static double ComputeThdnDb(double[] abVals, double rbw_used, double fundamentalHz, double startHz, double stopHz)
     {
         int nFundamental = (int)Math.Round(fundamentalHz / rbw_used);
         int nStart = (int)Math.Floor(startHz / rbw_used);

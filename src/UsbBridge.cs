@@ -225,10 +225,9 @@ internal static class UsbBridge
         var data = new byte[] { 0x00, 0x00, 0x00, 0x00 };
         // Reads and writes share one lock so a read's command and its reply are never interleaved
         // with another thread's command.
-        object usbLockObject = cmdLock;
 
         // Prevent another thread from using the interface while we complete this command
-        lock (usbLockObject)
+        lock (cmdLock)
         {
             try
             {
@@ -265,10 +264,9 @@ internal static class UsbBridge
         }
 
         var buffer = BuildUsbBytes(cmd, data);
-        object usbLockObject = cmdLock;
 
         // Prevent another thread from using the interface while we complete this command
-        lock (usbLockObject)
+        lock (cmdLock)
         {
             WriteUSB(buffer);
         }
@@ -393,7 +391,7 @@ internal static class UsbBridge
             // The processor is held in reset through request 0xA0 before hex records are written,
             // and released after the last one. 58880 is 0xE600; the low 16 bits go in Value, the
             // high bits in Index.
-            ResetFpga(58880);
+            HoldProcessorInReset(58880);
             var ext = FileHasher.GetFileType(filename);
 
             if (ext != AppSettings.AppTitle)
@@ -425,11 +423,11 @@ internal static class UsbBridge
                             bytes[i] = Convert.ToByte(line.Substring((9 + (i * 2)), 2), 16);
                         }
 
-                        SendFpgaData(startAddr, bytes);
+                        WriteProcessorMemory(startAddr, bytes);
                     }
                 }
             }
-            StartFpga(58880);
+            ReleaseProcessorReset(58880);
 
             return true;
         }
@@ -441,21 +439,21 @@ internal static class UsbBridge
         return false;
     }
 
-    private static void ResetFpga(uint fpgaReset)
+    private static void HoldProcessorInReset(uint address)
     {
         Byte[] buffer = new byte[1];
         buffer[0] = 1;
-        writeFirmwareCommand(0x40, 0xa0, (short)fpgaReset, (short)(fpgaReset >> 16), buffer);
+        writeFirmwareCommand(0x40, 0xa0, (short)address, (short)(address >> 16), buffer);
     }
-    private static void StartFpga(uint fpgaReset)
+    private static void ReleaseProcessorReset(uint address)
     {
         Byte[] buffer = new byte[1];
         buffer[0] = 0;
-        writeFirmwareCommand(0x40, 0xa0, (short)fpgaReset, (short)(fpgaReset >> 16), buffer);
+        writeFirmwareCommand(0x40, 0xa0, (short)address, (short)(address >> 16), buffer);
     }
-    private static void SendFpgaData(uint fpgaReset, Byte[] buffer)
+    private static void WriteProcessorMemory(uint address, Byte[] buffer)
     {
-        writeFirmwareCommand(0x40, 0xa0, (short)fpgaReset, 0, buffer);
+        writeFirmwareCommand(0x40, 0xa0, (short)address, 0, buffer);
     }
 
     private static void writeFirmwareArmCommand(byte requestType, byte request, short value, short index)
@@ -492,8 +490,8 @@ internal static class UsbBridge
     {
         // Dropping the wrappers discards their results without waiting for the queued transfers to
         // complete.
-        byConversions.Clear();
-        byRXBuffer.Clear();
+        writeTransfers.Clear();
+        readTransfers.Clear();
     }
     /// <summary>
     /// Send a buffer of samples to the device for transmit.
@@ -513,7 +511,7 @@ internal static class UsbBridge
         Array.Copy(data, startoffset, OutBuf, 0, length);
         UsbTransfer transfer;
         usbFastWr.SubmitAsyncTransfer(OutBuf, 0, OutBuf.Length, 1000, out transfer);
-        byConversions.Add(new UsbTransferWrapper(transfer));
+        writeTransfers.Add(new UsbTransferWrapper(transfer));
     }
     /// <summary>
     /// Send a buffer of samples to the device for transmit
@@ -533,8 +531,8 @@ internal static class UsbBridge
     {
         // Results must be dequeued in submission order. Calling this with an empty queue throws
         // ArgumentOutOfRangeException.
-        var AudioIO = byConversions[0];
-        byConversions.RemoveAt(0);
+        var AudioIO = writeTransfers[0];
+        writeTransfers.RemoveAt(0);
         return AudioIO.GetTransferredLength();
     }
     /// <summary>
@@ -546,7 +544,7 @@ internal static class UsbBridge
         byte[] data = new byte[length];
         UsbTransfer transfer;
         usbFastRd.SubmitAsyncTransfer(data, 0, data.Length, 1000, out transfer);
-        byRXBuffer.Add(new UsbTransferWrapper(transfer, data));
+        readTransfers.Add(new UsbTransferWrapper(transfer, data));
     }
     /// <summary>
     /// Return a buffer of audio data from the device
@@ -557,8 +555,8 @@ internal static class UsbBridge
     {
         // Returns null when the transfer moved no bytes, for example after the 1000 ms timeout.
         // The buffer is the full requested length even if fewer bytes arrived.
-        var AudioIo = byRXBuffer[0];
-        byRXBuffer.RemoveAt(0);
+        var AudioIo = readTransfers[0];
+        readTransfers.RemoveAt(0);
         if (AudioIo.GetTransferredLength() == 0)
         {
             return null;
@@ -568,6 +566,6 @@ internal static class UsbBridge
 
     static object cmdLock = new object();
 
-    static private System.Collections.Generic.List<UsbTransferWrapper> byConversions = new System.Collections.Generic.List<UsbTransferWrapper>();
-    static private System.Collections.Generic.List<UsbTransferWrapper> byRXBuffer = new System.Collections.Generic.List<UsbTransferWrapper>();
+    static private System.Collections.Generic.List<UsbTransferWrapper> writeTransfers = new System.Collections.Generic.List<UsbTransferWrapper>();
+    static private System.Collections.Generic.List<UsbTransferWrapper> readTransfers = new System.Collections.Generic.List<UsbTransferWrapper>();
 }

@@ -6,7 +6,7 @@ internal class AnalyzerSettings
     /// <summary>
     /// The initial values come from AppSettings and bypass the FftSize setter's checks.
     /// </summary>
-    private int fftSize = AppSettings.HalfRange;
+    private int fftSize = AppSettings.DefaultBufferSize;
     private int sampleRateHz = AppSettings.SampleRate;
     private int maxInputLevelDbv = 26;
 
@@ -66,7 +66,7 @@ internal class AnalyzerSettings
             // Accepts only powers of two from 2048 to 262144; x & (x-1) is zero only for powers of
             // two (4096 & 4095 = 0). The error message names only the power-of-two rule, not the
             // range.
-            if ((value & (value - 1)) != 0 || value < 2048 || value > 262144)
+            if ((value & (value - 1)) != 0 || value < AppSettings.MinBufferSize || value > AppSettings.MaxBufferSize)
             {
                 Logger.WriteLineColored(LogLevel.Error, "Invalid FFT size", ConsoleColor.Red);
                 throw new InvalidDataException("FFT size must be a power of two");

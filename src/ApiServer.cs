@@ -401,8 +401,8 @@ class ApiServer
         if (Frequency < 1 || Frequency > 96000)
             SizeError("Frequency is allow to be between 1 and 96000");
 
-        if (Amplitude < AppSettings.FloorDb || Amplitude > AppSettings.MinLevel)
-            SizeError(String.Format("Amplitude is allow to be between {0} and {1}", AppSettings.FloorDb, AppSettings.MinLevel));
+        if (Amplitude < AppSettings.MinAmplitudeDbv || Amplitude > AppSettings.MaxAmplitudeDbv)
+            SizeError(String.Format("Amplitude is allow to be between {0} and {1}", AppSettings.MinAmplitudeDbv, AppSettings.MaxAmplitudeDbv));
 
         switch (Generator)
         {
@@ -434,7 +434,7 @@ class ApiServer
         "<br><br>")]
     public UIntValue SetBufferSize(int Size)
     {
-        if (Size < 2048 || Size > 262144 || (Size & (Size - 1)) != 0)
+        if (Size < AppSettings.MinBufferSize || Size > AppSettings.MaxBufferSize || (Size & (Size - 1)) != 0)
             SizeError("Size must be between 2048 and 262144 (inclusive) and must be a power of 2");
 
         SignalAnalysis.Parameters.FftSize = Size;

@@ -5,13 +5,13 @@ internal static class AppSettings
 {
     public const string Version = "0.9991";
 
-    public static string AppName = StringResources.GetString(10390);
+    public static string FpgaFileExtension = StringResources.GetString(10390);
 
-    public static string AppTitle = StringResources.GetString(10401);
+    public static string HexFileExtension = StringResources.GetString(10401);
 
-    public static double MinLevel = 5.8;
+    public static double MaxAmplitudeDbv = 5.8;
 
-    public static double FloorDb = -120.0;
+    public static double MinAmplitudeDbv = -120.0;
 
     /// <summary>
     /// 10^0.5555 is about 3.593; it scales only the captured spectra, not the stimulus spectra.
@@ -28,9 +28,9 @@ internal static class AppSettings
 
     public static int SampleRate = 48000;
 
-    public static int HalfRange = 32768;
+    public static int DefaultBufferSize = 32768;
 
-    public static int BlockSize = 2048;
+    public static int MinBufferSize = 2048;
 
     /// <summary>
     /// 2^18 = 262144.

@@ -120,7 +120,7 @@ internal class SpectrumAnalysis
     // Generate a quantized test tone and return its peak windowed magnitude.
     public static double FindPeakMagnitude(QA401H.WindowTypes win, double res_Hz, int fft_length, double dbfsCorrection, out double[] wndpdata)
     {
-        // Length must lie between AppSettings.BlockSize and AppSettings.MaxBufferSize and be a
+        // Length must lie between AppSettings.MinBufferSize and AppSettings.MaxBufferSize and be a
         // power of two.
         if (!IsValidFftLength((uint)fft_length))
             throw new InvalidOperationException("FFT length must be power of 2.");
@@ -608,7 +608,7 @@ internal class SpectrumAnalysis
     {
         ulong ux = v;
         // Buffers shorter than the app block size are rejected as too small.
-        long minSize = AppSettings.BlockSize;
+        long minSize = AppSettings.MinBufferSize;
 
         if ((long)ux < minSize)
             return false;
@@ -618,7 +618,7 @@ internal class SpectrumAnalysis
 
         uint x = v;
         // v & (v - 1) is zero only for powers of two. Zero never reaches this step because of the
-        // minimum size check, as long as BlockSize > 0.
+        // minimum size check, as long as MinBufferSize > 0.
         x--;
         return ((v & x) == 0);
     }

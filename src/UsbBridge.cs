@@ -326,12 +326,12 @@ internal static class UsbBridge
         {
             var ext = FileHasher.GetFileType(filename);
             
-            if (ext != AppSettings.AppName)
+            if (ext != AppSettings.FpgaFileExtension)
             {
-                throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.AppName, ext));
+                throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.FpgaFileExtension, ext));
             }
 
-            Logger.WriteLineFormat("Firmware update started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppName) ? "(Legacy)" : "" });
+            Logger.WriteLineFormat("Firmware update started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.FpgaFileExtension) ? "(Legacy)" : "" });
 
             DateTime fileModified = File.GetLastWriteTime(filename);
             Logger.WriteLine2("File date was: " + fileModified.ToShortDateString() + " @ " + fileModified.ToShortTimeString());
@@ -394,12 +394,12 @@ internal static class UsbBridge
             HoldProcessorInReset(58880);
             var ext = FileHasher.GetFileType(filename);
 
-            if (ext != AppSettings.AppTitle)
+            if (ext != AppSettings.HexFileExtension)
             {
-                throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.AppTitle, ext));
+                throw new Exception(string.Format("File extention must be {0}, got {1}", AppSettings.HexFileExtension, ext));
             }
 
-            Logger.WriteLineFormat("FPGA Load started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.AppTitle) ? "(Legacy)" : "" });
+            Logger.WriteLineFormat("FPGA Load started ({0}), file type {1} {2}...", new object[] { filename, ext, (ext == AppSettings.HexFileExtension) ? "(Legacy)" : "" });
             var data = File.ReadAllLines(filename);
 
             foreach (string line in data)

@@ -1122,7 +1122,7 @@ public UIntRangeValue GetSnrDb(double FundFreq, double MinFreq, double MaxFreq)
     // Applies the A weighting curve to both spectra
     private void PerformAudioWeightings(double[] leftAudio, double[] rightAudio, out double[] leftFreqOut, out double[] rightFreqOut)
     {
-        Calibration weighting = SignalMath.BuildWeightingCurve(SignalMath.WeightingType.One);
+        Calibration weighting = SignalMath.BuildWeightingCurve(SignalMath.WeightingType.AWeighting);
 
         if (leftAudio.Length != rightAudio.Length)
             throw new InvalidDataException(StringResources.GetString(3270));

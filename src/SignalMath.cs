@@ -314,11 +314,11 @@ class SignalMath
 
         switch (selection)
         {
-            case WeightingType.Zero:
+            case WeightingType.None:
                 result.AddPoint(0, 1);
                 result.AddPoint(100000, 1);
                 break;
-            case WeightingType.One:
+            case WeightingType.AWeighting:
                 for (int f = 1; f < 100000; f += 100)
                 {
                     double gain = Math.Pow(10, 0.10);
@@ -414,8 +414,8 @@ class SignalMath
 
     public enum WeightingType
     {
-        Zero = 0,
-        One = 1,
+        None = 0,
+        AWeighting = 1,
         Two = 2,
     }
 }

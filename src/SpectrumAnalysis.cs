@@ -118,7 +118,7 @@ internal class SpectrumAnalysis
     }
 
     // Generate a quantized test tone and return its peak windowed magnitude.
-    public static double FindPeakMagnitude(QA401H.WindowTypes win, double res_Hz, int fft_length, double dbfsCorrection, out double[] wndpdata)
+    public static double FindPeakMagnitude(QA401H.WindowTypes win, double sampleRate, int fft_length, double dbfsCorrection, out double[] wndpdata)
     {
         // Length must lie between AppSettings.MinBufferSize and AppSettings.MaxBufferSize and be a
         // power of two.
@@ -127,9 +127,9 @@ internal class SpectrumAnalysis
 
         double targetFrequency = 1000;
         // The 1 kHz target is snapped by SignalMath.QuantizeToStep, so the tone can fall on a bin.
-        double freq = (float)SignalMath.QuantizeToStep(targetFrequency, res_Hz, fft_length);
+        double freq = (float)SignalMath.QuantizeToStep(targetFrequency, sampleRate, fft_length);
 
-        wndpdata = GenerateSine(res_Hz, freq, dbfsCorrection, fft_length);
+        wndpdata = GenerateSine(sampleRate, freq, dbfsCorrection, fft_length);
 
         // Windowing works in place, so a clone is passed. This keeps the unwindowed tone returned
         // in wndpdata.
@@ -190,12 +190,11 @@ internal class SpectrumAnalysis
         // Only the first half of the bins is kept. For a real input, the second half mirrors the
         // first.
         double[] amp = new double[data.Length / 2];
-        var wt = win;
 
         double N;
 
         // Window the data.
-        switch (wt)
+        switch (win)
         {
             case QA401H.WindowTypes.Bartlett:
                 // Bartlett uses N = length - 1, so the triangle runs from 0 at both ends up to 1
@@ -261,12 +260,11 @@ internal class SpectrumAnalysis
     {
         float[] output = new float[data.Length * 2];
         float[] amp = new float[data.Length / 2];
-        var wt = win;
 
         double N;
 
         // Window the data.
-        switch (wt)
+        switch (win)
         {
             case QA401H.WindowTypes.Bartlett:
                 N = data.Length - 1;
@@ -324,12 +322,11 @@ internal class SpectrumAnalysis
         // The complex spectrum is returned interleaved (re, im), with length 2 * data.Length. data
         // is windowed in place.
         double[] output = new double[data.Length * 2];
-        var wt = win;
 
         double N;
 
         // Window the data.
-        switch (wt)
+        switch (win)
         {
             case QA401H.WindowTypes.Bartlett:
                 N = data.Length - 1;

@@ -93,7 +93,7 @@ internal class AnalyzerSettings
     {
         get
         {
-            return (double)sampleRateHz / (double)fftSize;
+            return (double)sampleRateHz / fftSize;
         }
     }
 
